@@ -174,8 +174,8 @@ namespace middleware.galtavex.com
                     macaddress_out += item.DeviceNo + ",";
                     k++;
                 }
-                var feecs = blls30nodesensor.GetModelList(" 1=1 And NodeNo =" + model.NodeNo + "and SensorTypeID=1001");
-                var phs = blls30nodesensor.GetModelList(" 1=1 And NodeNo =" + model.NodeNo + "and SensorTypeID=1020");
+                var feecs = blls30nodesensor.GetModelList(" 1=1 And NodeNo =" + model.NodeNo + " and SensorTypeID=1001");
+                var phs = blls30nodesensor.GetModelList(" 1=1 And NodeNo =" + model.NodeNo + " and SensorTypeID=1020");
                 string faddr_ec = "";
                 string faddr_ph = "";
                 if (feecs.Count > 0 && phs.Count > 0)
@@ -225,8 +225,8 @@ namespace middleware.galtavex.com
                         + "],\"iaddr_out\":[" + iaddr_out.Trim().TrimEnd(',')
                         + "],\"icmd_in\": [" + icmd_in.Trim().TrimStart('[').TrimEnd(']').TrimEnd(',').TrimStart(',')
                         + "],\"icmd_out\":[" + icmd_out.Trim().TrimStart('[').TrimEnd(']').TrimEnd(',').TrimStart(',')
-                        + "],\"fec\":" + fec + ",\"fph\":" + fph + ",\"faddr_ec\":\"" + faddr_ph
-                        + "\",\"faddr_ph\":\"" + faddr_ec
+                        + "],\"fec\":" + fec + ",\"fph\":" + fph + ",\"faddr_ec\":\"" + faddr_ec
+                        + "\",\"faddr_ph\":\"" + faddr_ph
                         + "\",\"mtype\": \"0\",\"etype\":\"0\",\"tmplid\":\"" + tmplid
                         + "\",\"itime_start\": [" + itime_start
                         + "],\"itime_stop\": [" + itime_stop

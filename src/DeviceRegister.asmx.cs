@@ -1,5 +1,4 @@
 using Angel.IOT3.Common;
-using Angel.IOT3.MQTT;
 using Angel.IOT3.NodeModel;
 using Angel.IOT3.UserModel;
 using middleware.galtavex.com.apimodel;
@@ -30,36 +29,36 @@ namespace middleware.galtavex.com
         MQTTHelper helper = new MQTTHelper();
 
         #region 用户 引用类
-        Angel.IOT3.UserBussiness.iot_User blluser = new Angel.IOT3.UserBussiness.iot_User(Angel.IOT3.Common.PubConstant.ConnectionString);
-        Angel.IOT3.UserBussiness.iot_APILog bllapilog = new Angel.IOT3.UserBussiness.iot_APILog(Angel.IOT3.Common.PubConstant.ConnectionString);
+        Angel.IOT3.UserBussiness.iot_User blluser = new Angel.IOT3.UserBussiness.iot_User(PubConstant.ConnectionString);
+        Angel.IOT3.UserBussiness.iot_APILog bllapilog = new Angel.IOT3.UserBussiness.iot_APILog(PubConstant.ConnectionString);
         #endregion
 
         #region NodeModules 引用类
-        Angel.IOT3.NodeBussiness.s30_ModuleType bllmoduletype = new Angel.IOT3.NodeBussiness.s30_ModuleType(Angel.IOT3.Common.PubConstant.ConnectionString);
+        Angel.IOT3.NodeBussiness.s30_ModuleType bllmoduletype = new Angel.IOT3.NodeBussiness.s30_ModuleType(PubConstant.ConnectionString);
 
-        Angel.IOT3.NodeBussiness.s30_ModuleTypeInfo bllmoduletypeinfo = new Angel.IOT3.NodeBussiness.s30_ModuleTypeInfo(Angel.IOT3.Common.PubConstant.ConnectionString);
+        Angel.IOT3.NodeBussiness.s30_ModuleTypeInfo bllmoduletypeinfo = new Angel.IOT3.NodeBussiness.s30_ModuleTypeInfo(PubConstant.ConnectionString);
 
-        Angel.IOT3.NodeBussiness.s30_Module bllmodule = new Angel.IOT3.NodeBussiness.s30_Module(Angel.IOT3.Common.PubConstant.ConnectionString);
+        Angel.IOT3.NodeBussiness.s30_Module bllmodule = new Angel.IOT3.NodeBussiness.s30_Module(PubConstant.ConnectionString);
 
-        Angel.IOT3.NodeBussiness.s30_Host bllhost = new Angel.IOT3.NodeBussiness.s30_Host(Angel.IOT3.Common.PubConstant.ConnectionString);
+        Angel.IOT3.NodeBussiness.s30_Host bllhost = new Angel.IOT3.NodeBussiness.s30_Host(PubConstant.ConnectionString);
 
-        Angel.IOT3.NodeBussiness.s30_HostSensor bllhostsensor = new Angel.IOT3.NodeBussiness.s30_HostSensor(Angel.IOT3.Common.PubConstant.ConnectionString);
+        Angel.IOT3.NodeBussiness.s30_HostSensor bllhostsensor = new Angel.IOT3.NodeBussiness.s30_HostSensor(PubConstant.ConnectionString);
 
-        Angel.IOT3.NodeBussiness.s30_HostActuator bllhostactuator = new Angel.IOT3.NodeBussiness.s30_HostActuator(Angel.IOT3.Common.PubConstant.ConnectionString);
+        Angel.IOT3.NodeBussiness.s30_HostActuator bllhostactuator = new Angel.IOT3.NodeBussiness.s30_HostActuator(PubConstant.ConnectionString);
 
-        Angel.IOT3.UserBussiness.Area bllarea = new Angel.IOT3.UserBussiness.Area(Angel.IOT3.Common.PubConstant.ConnectionString);
+        Angel.IOT3.UserBussiness.Area bllarea = new Angel.IOT3.UserBussiness.Area(PubConstant.ConnectionString);
 
-        Angel.IOT3.NodeBussiness.Node blls30node = new Angel.IOT3.NodeBussiness.Node(Angel.IOT3.Common.PubConstant.ConnectionString);
+        Angel.IOT3.NodeBussiness.Node blls30node = new Angel.IOT3.NodeBussiness.Node(PubConstant.ConnectionString);
 
-        Angel.IOT3.NodeBussiness.vw_iot_SensorNodeList bllsensornode = new Angel.IOT3.NodeBussiness.vw_iot_SensorNodeList(Angel.IOT3.Common.PubConstant.ConnectionString);
+        Angel.IOT3.NodeBussiness.vw_iot_SensorNodeList bllsensornode = new Angel.IOT3.NodeBussiness.vw_iot_SensorNodeList(PubConstant.ConnectionString);
 
-        Angel.IOT3.NodeBussiness.s30_NodeActuator blls30nodeactuator = new Angel.IOT3.NodeBussiness.s30_NodeActuator(Angel.IOT3.Common.PubConstant.ConnectionString);
+        Angel.IOT3.NodeBussiness.s30_NodeActuator blls30nodeactuator = new Angel.IOT3.NodeBussiness.s30_NodeActuator(PubConstant.ConnectionString);
 
-        Angel.IOT3.NodeBussiness.s30_NodeAStatus blls30nodeactuatorstatus = new Angel.IOT3.NodeBussiness.s30_NodeAStatus(Angel.IOT3.Common.PubConstant.ConnectionString);
+        Angel.IOT3.NodeBussiness.s30_NodeAStatus blls30nodeactuatorstatus = new Angel.IOT3.NodeBussiness.s30_NodeAStatus(PubConstant.ConnectionString);
 
-        Angel.IOT3.NodeBussiness.s30_NodeSensor blls30nodesensor = new Angel.IOT3.NodeBussiness.s30_NodeSensor(Angel.IOT3.Common.PubConstant.ConnectionString);
+        Angel.IOT3.NodeBussiness.s30_NodeSensor blls30nodesensor = new Angel.IOT3.NodeBussiness.s30_NodeSensor(PubConstant.ConnectionString);
 
-        Angel.IOT3.NodeBussiness.s30_MqttServer bllmqttserver = new Angel.IOT3.NodeBussiness.s30_MqttServer(Angel.IOT3.Common.PubConstant.ConnectionString);
+        Angel.IOT3.NodeBussiness.s30_MqttServer bllmqttserver = new Angel.IOT3.NodeBussiness.s30_MqttServer(PubConstant.ConnectionString);
 
         #endregion
 

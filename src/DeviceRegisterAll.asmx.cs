@@ -16,14 +16,12 @@ using Angel.IOT3.UserModel;
 using Angel.IOT3.UserBussiness;
 using Angel.IOT3.NodeModel;
 using Angel.IOT3.NodeBussiness;
-using Angel.IOT3.MQTT;
 using Angel.IOT3.Common;
 using Angel.IOT3.Common.Utility;
 
 using System.Net.Sockets;
 
 
-using middleware.galtavex.Model;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

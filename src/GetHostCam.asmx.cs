@@ -14,11 +14,9 @@ using System.Web;
 using System.Web.Script.Serialization;
 using System.Configuration;
 
-using Angel.IOT3.MQTT;
 
 using System.Security.Cryptography;
 
-using middleware.galtavex.Model;
 
 using Newtonsoft.Json;
 

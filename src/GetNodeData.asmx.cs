@@ -210,7 +210,14 @@ namespace middleware.galtavex.com
         }
         public string getfromtxt(string file)
         {
-            return "";
+            try
+            {
+                return System.IO.File.ReadAllText(file);
+            }
+            catch (System.IO.IOException)
+            {
+                return "";
+            }
         }
 
 

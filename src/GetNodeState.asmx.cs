@@ -34,7 +34,14 @@ namespace middleware.galtavex.com
 
         public string getfromtxt(string file)
         {
-            return "";
+            try
+            {
+                return System.IO.File.ReadAllText(file);
+            }
+            catch (System.IO.IOException)
+            {
+                return "";
+            }
         }
 
         public string getDataswitches(string ip, string port, string uniqueid)

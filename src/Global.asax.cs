@@ -15,9 +15,9 @@ namespace middleware.galtavex.com
             try
             {
                 LogTxt.Write("Application_Start111111");
-                helper2.Connect("mq.galtavex.example", 1883, "webapitest");
+                helper2.Connect(System.Configuration.ConfigurationManager.AppSettings["ReportServer"], 1883, "webapitest");
                 helper2.Subscribe("v1/n/rs/#");
-                helper.Connect("mq2.galtavex.example", 1883, "webapitest123");
+                helper.Connect(System.Configuration.ConfigurationManager.AppSettings["ReportServer2"], 1883, "webapitest123");
                 helper.Subscribe("v1/n/rs/#");
             }
             catch (Exception)

@@ -242,11 +242,11 @@ namespace middleware.galtavex.com
             _subtopic = subtopic;
             if (ip.Equals("mq.broker.example"))
             {
-                client = new MqttClient("203.0.113.10", Int32.Parse(port), false, null, null, MqttSslProtocols.None);     
+                client = new MqttClient(System.Configuration.ConfigurationManager.AppSettings["MqttIP"], Int32.Parse(port), false, null, null, MqttSslProtocols.None);     
             }
             else
             {
-                client = new MqttClient("203.0.113.11", Int32.Parse(port), false, null, null, MqttSslProtocols.None);
+                client = new MqttClient(System.Configuration.ConfigurationManager.AppSettings["MqttIP2"], Int32.Parse(port), false, null, null, MqttSslProtocols.None);
             }
             client.MqttMsgPublishReceived += client_MqttMsgPublishReceived;
             client.ConnectionClosed += new MqttClient.ConnectionClosedEventHandler(client_ConnectionClosedEventHandler);

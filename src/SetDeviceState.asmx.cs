@@ -67,7 +67,7 @@ namespace middleware.galtavex.com
             log.IP = ip;
             log.UseTime = DateTime.Now;
             log.WebURL = "middleware.galtavex.com";
-            log.Method = "getNodeChange";
+            log.Method = "SetOneDeviceStateImmediately";
             log.Parameters = "uniqueid:" + uniqueid + ";deviceno:" + deviceno + ";value:" + value + ";";
             bllapilog.Add(log);
             try

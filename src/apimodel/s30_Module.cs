@@ -15,7 +15,7 @@ namespace middleware.galtavex.com.apimodel
             // Every string field on tmp must be non-null, or Replace throws a
             // NullReferenceException. Nullable int values are copied as they are.
             ID = tmp.ID;
-            ModuleTypeID = tmp.ID;
+            ModuleTypeID = tmp.ModuleTypeID;
             // Backslashes are escaped before quotes, so the backslash added in front of a quote is
             // not doubled again. For example, a\"b becomes a\\\"b. The same order is used for
             // every text field below.

@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="ControlRule.asmx.cs" Class="middleware.galtavex.com.ControlRule" %>

@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="DeviceRegister.asmx.cs" Class="middleware.galtavex.com.DeviceRegister" %>

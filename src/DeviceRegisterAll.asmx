@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="DeviceRegisterAll.asmx.cs" Class="middleware.galtavex.com.DeviceRegisterAll" %>

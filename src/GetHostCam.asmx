@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="GetHostCam.asmx.cs" Class="middleware.galtavex.com.GetHostCam" %>

@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="GetNodeData.asmx.cs" Class="middleware.galtavex.com.GetNodeData" %>

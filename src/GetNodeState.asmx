@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="GetNodeState.asmx.cs" Class="middleware.galtavex.com.GetNodeState" %>

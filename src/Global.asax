@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="middleware.galtavex.com.Global" Language="C#" %>

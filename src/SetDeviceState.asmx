@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="SetDeviceState.asmx.cs" Class="middleware.galtavex.com.SetDeviceState" %>

@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="SetSensorCalibration.asmx.cs" Class="middleware.galtavex.com.SetSensorCalibration" %>
