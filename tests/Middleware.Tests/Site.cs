@@ -16,6 +16,7 @@ static class Site
 
     public static string Call(string service, string method, params object[] nameValues)
     {
+        Broker.Listen();
         var fields = new List<KeyValuePair<string, string>>();
         for (int i = 0; i < nameValues.Length; i += 2)
             fields.Add(new KeyValuePair<string, string>((string)nameValues[i], nameValues[i + 1].ToString()));
@@ -111,7 +112,6 @@ static class Seed
     // a node with NodeHostFlag 3 on a gateway of its own: relays 1-8 at r/1…r/8 (LEDs at led/1…), sensors 1001_0, 1020_0, 1_0
     public static SeededNode Node(int gatewayHid = 0)
     {
-        Broker.Listen();
         int nodeNo = Interlocked.Add(ref next, 10);
         int moduleId = Db.Id("insert into s30_Module (ModuleTypeID, MacAddr, AllAddr) values (1, @p0, @p1) returning ID", "mac" + nodeNo, "all/" + nodeNo);
         int hid = gatewayHid > 0 ? gatewayHid : Db.Id("insert into s30_Host (UniqueID, Name, ModuleID, Nodeconfiguration) values (@p0, 'gw', @p1, '') returning HID", 5000000 + nodeNo, moduleId);
@@ -126,5 +126,41 @@ static class Seed
             Db.Id("insert into s30_NodeSensor (NodeNo, CellID, ModuleID, SensorTypeID, Channel, SensorName, Unit, Address) values (@p0, @p1, @p2, @p3, 0, @p4, 'u', @p5) returning ID", nodeNo, cell, moduleId, type, "sensor" + type, "s/" + address++);
         }
         return new SeededNode(nodeNo, nodeNo.ToString(), hid, hostUnique, moduleId);
+    }
+}
+
+static class Registration
+{
+    static int next = Db.Id("select coalesce(max(ID), 0) from s30_Module") * 10 + 700000;
+
+    // a module type with relays at 1 and 2 and sensors 1001_0 at 3 and 1020_0 at 4
+    public static int ModuleType()
+    {
+        int type = Db.Id("insert into s30_ModuleType (ModuleName, ContactType, ProductID) values ('Valve', 'zb,x', 9) returning ID");
+        Db.Rows("insert into s30_ModuleTypeInfo (ModuleTypeID, Addr, SensorTypeID, Channel, SensorName, Unit, Accuracy) values " +
+            "(@p0, '1', -1, 1, 'pump', '', ''), (@p0, '2', -1, 2, 'valve', '', ''), (@p0, '3', 1001, 0, 'EC', 'mS', '.2'), (@p0, '4', 1020, 0, 'pH', '', '.1')", type);
+        return type;
+    }
+
+    // a module of that type, new-style (with an HID of its own) or old-style; returns its MAC address
+    public static string Module(bool newStyle)
+    {
+        int number = Interlocked.Increment(ref next);
+        Db.Rows("insert into s30_Module (ModuleTypeID, MacAddr, HID, States, AllAddr, Interval) values (@p0, @p1, @p2, 1, '', 60)", ModuleType(), "m" + number, newStyle ? number : null);
+        return "m" + number;
+    }
+
+    public static string Account()
+    {
+        string account = "user" + Interlocked.Increment(ref next);
+        int area = Db.Id("insert into Area (AreaCode) values ('') returning AreaID");
+        Db.Rows("update Area set AreaCode=@p0 where AreaID=@p1", area.ToString(), area);
+        Db.Rows("insert into iot_User (Account, AreaID) values (@p0, @p1)", account, area);
+        return account;
+    }
+
+    public static int Regist(string mac, string account, string parenthid = "")
+    {
+        return int.Parse(Site.Call("DeviceRegister", "DeviceRegist", "serialno", mac, "account", account, "parenthid", parenthid));
     }
 }
