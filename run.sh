@@ -34,6 +34,7 @@ start() {
     stop
     dotnet build "$site/middleware.csproj" -v q -nologo
     dotnet build "$here/stubs/DeviceStandIn/DeviceStandIn.csproj" -v q -nologo
+    rm -rf "$site/datatext"
     mkdir -p $state "$site/datatext/data" "$site/datatext/device"
     echo "root $site;" > $state/root.conf
     service postgresql start

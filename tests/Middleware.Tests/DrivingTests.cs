@@ -9,6 +9,7 @@ public class DrivingTests
     public void SwitchingOneRelayIsLoggedSentAndReported()
     {
         var node = Seed.Node();
+        Assert.Equal("[\"0\",\"0\",\"0\",\"0\",\"0\",\"0\",\"0\",\"0\"]", Site.Json("GetNodeState", "GetOneNodeDevicesStateForce", "uniqueid", node.UniqueID)["data"]["values"].ToJsonString());
         var waiting = Task.Run(() => Site.Call("GetNodeState", "getNodeChange", "nodeunique", node.UniqueID, "id", "s1"));
         Thread.Sleep(1000);
         var answer = Site.Json("SetDeviceState", "SetOneDeviceStateImmediately", "uniqueid", node.UniqueID, "deviceno", 5, "value", 1);

@@ -69,8 +69,8 @@ public class ReadingTests
     {
         var node = Seed.Node();
         var waiting = Task.Run(() => Site.Call("GetNodeState", "getNodeChange", "nodeunique", node.UniqueID, "id", "w1"));
-        Thread.Sleep(1000);
-        Broker.Publish("v1/n/rs/" + node.UniqueID, "{\"values\":[\"1\",\"0\"]}");
+        for (int i = 0; i < 20 && !waiting.Wait(500); i++)
+            Broker.Publish("v1/n/rs/" + node.UniqueID, "{\"values\":[\"1\",\"0\"]}");
         var answer = JsonNode.Parse(waiting.Result);
         Assert.Equal(node.UniqueID, (string)answer["uniqueid"]);
         Assert.Equal("[\"1\",\"0\"]", answer["data"]["values"].ToJsonString());

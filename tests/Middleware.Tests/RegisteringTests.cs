@@ -9,6 +9,7 @@ public class RegisteringTests
     public void ModuleIsLookedUpByMac()
     {
         string mac = Registration.Module(false);
+        Db.Rows("update s30_Module set ModuleTypeID=ID+1000 where MacAddr=@p0", mac);
         var module = Db.Rows("select ID, ModuleTypeID from s30_Module where MacAddr=@p0", mac).Single();
         var answer = Site.Json("DeviceRegister", "GetDeviceInfo", "serialno", mac).AsArray();
         Assert.Equal(module[0].ToString(), (string)answer.Single()["ID"]);

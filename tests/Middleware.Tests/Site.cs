@@ -107,7 +107,7 @@ record SeededNode(int NodeNo, string UniqueID, int HID, int HostUnique, int Modu
 
 static class Seed
 {
-    static int next = Db.Id("select coalesce(max(NodeNo), 20000) from Node") + 10;
+    static int next = Db.Id("select greatest(max(NodeNo), 20000) from Node");
 
     // a node with NodeHostFlag 3 on a gateway of its own: relays 1-8 at r/1…r/8 (LEDs at led/1…), sensors 1001_0, 1020_0, 1_0
     public static SeededNode Node(int gatewayHid = 0)
