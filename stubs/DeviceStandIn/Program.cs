@@ -31,7 +31,17 @@ namespace DeviceStandIn
             client.MqttMsgPublishReceived += (s, e) =>
             {
                 string payload = Encoding.UTF8.GetString(e.Message);
-                ThreadPool.QueueUserWorkItem(o => answer(e.Topic, payload));
+                ThreadPool.QueueUserWorkItem(o =>
+                {
+                    try
+                    {
+                        answer(e.Topic, payload);
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine(e.Topic + ": " + ex.Message);
+                    }
+                });
             };
             client.Connect("device-stand-in-" + Guid.NewGuid());
             client.Subscribe(new[] { "v1/n/#", "v1/h/#" }, new byte[] { 2, 2 });
