@@ -100,7 +100,7 @@ namespace Angel.IOT3.Common
 
         public int Add(T model, string fields)
         {
-            List<PropertyInfo> props = properties(fields).Where(p => !p.Name.Equals(key, StringComparison.OrdinalIgnoreCase)).ToList();
+            List<PropertyInfo> props = valueProperties(fields);
             string sql = "insert into " + table + " (" + string.Join(",", props.Select(p => p.Name)) + ") values (" + string.Join(",", props.Select((p, i) => "@p" + i)) + ") returning " + key;
             using (NpgsqlConnection conn = open())
             using (NpgsqlCommand cmd = command(sql, conn, model, props))
@@ -109,14 +109,15 @@ namespace Angel.IOT3.Common
 
         public bool Update(T model)
         {
-            List<PropertyInfo> props = properties("").Where(p => !p.Name.Equals(key, StringComparison.OrdinalIgnoreCase)).ToList();
+            List<PropertyInfo> props = valueProperties("");
             props.Add(typeof(T).GetProperty(key));
-            return update(model, props, props.Count - 1);
+            return update(model, props, props.Count - 1, " where " + key + "=@p" + (props.Count - 1));
         }
 
         public bool Update(T model, string strWhere, string fields)
         {
-            return update(model, properties(fields), -1, strWhere);
+            List<PropertyInfo> props = properties(fields);
+            return update(model, props, props.Count, where(strWhere));
         }
 
         public bool Delete(string strWhere)
@@ -158,11 +159,10 @@ namespace Angel.IOT3.Common
             return list;
         }
 
-        bool update(T model, List<PropertyInfo> props, int keyIndex, string strWhere = "")
+        // 设置props的前count列，其余参数供whereSql使用
+        bool update(T model, List<PropertyInfo> props, int count, string whereSql)
         {
-            int count = keyIndex < 0 ? props.Count : keyIndex;
-            string sql = "update " + table + " set " + string.Join(",", props.Take(count).Select((p, i) => p.Name + "=@p" + i))
-                + (keyIndex < 0 ? where(strWhere) : " where " + key + "=@p" + keyIndex);
+            string sql = "update " + table + " set " + string.Join(",", props.Take(count).Select((p, i) => p.Name + "=@p" + i)) + whereSql;
             using (NpgsqlConnection conn = open())
             using (NpgsqlCommand cmd = command(sql, conn, model, props))
                 return cmd.ExecuteNonQuery() > 0;
@@ -174,6 +174,11 @@ namespace Angel.IOT3.Common
             for (int i = 0; i < props.Count; i++)
                 cmd.Parameters.AddWithValue("p" + i, props[i].GetValue(model, null) ?? DBNull.Value);
             return cmd;
+        }
+
+        List<PropertyInfo> valueProperties(string fields)
+        {
+            return properties(fields).Where(p => !p.Name.Equals(key, StringComparison.OrdinalIgnoreCase)).ToList();
         }
 
         // 模型中属于该表的列；fields为空时取全部
