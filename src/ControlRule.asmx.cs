@@ -74,7 +74,7 @@ namespace middleware.galtavex.com
             StringBuilder sb = new StringBuilder();
             foreach (var item in tt)
             {
-                sb.Append("{\"ID\":\"" + item.ID + "\",\"TemplateID\":\"" + item.TemplateID + "\",\"ContentText\":\"" + item.ContentText + "\"},");
+                sb.Append("{\"ID\":\"" + item.ID + "\",\"TemplateID\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(item.TemplateID) + "\",\"ContentText\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(item.ContentText) + "\"},");
             }
             return "[" + sb.ToString().TrimEnd(',') + "]";
         }
@@ -256,7 +256,7 @@ namespace middleware.galtavex.com
                 }
                 catch (Exception ex)
                 {
-                    Angel.IOT3.Common.Utility.LogTxt.Write("ERROR to: SetShuiFeiRule " + ex.InnerException);
+                    Angel.IOT3.Common.Utility.LogTxt.Write("ERROR to: SetShuiFeiRule " + ex);
                 }
                 finally
                 {
@@ -367,7 +367,7 @@ namespace middleware.galtavex.com
                 }
                 catch (Exception ex)
                 {
-                    Angel.IOT3.Common.Utility.LogTxt.Write("ERROR to: SetRuleTiming" + ex.InnerException);
+                    Angel.IOT3.Common.Utility.LogTxt.Write("ERROR to: SetRuleTiming" + ex);
                 }
                 finally
                 {
@@ -481,7 +481,7 @@ namespace middleware.galtavex.com
                     }
                     catch (Exception ex)
                     {
-                        Angel.IOT3.Common.Utility.LogTxt.Write("ERROR to: DeleteCtrRule" + ex.InnerException);
+                        Angel.IOT3.Common.Utility.LogTxt.Write("ERROR to: DeleteCtrRule" + ex);
                     }
                     finally
                     {
@@ -607,7 +607,7 @@ namespace middleware.galtavex.com
                 {
                     configstring += ",\"icmdu\":" + model1.IcmdU;
                 }
-                if (!string.IsNullOrEmpty(model1.IcmdU))
+                if (!string.IsNullOrEmpty(model1.IspnU))
                 {
                     configstring += ",\"ispnu\":" + model1.IspnU;
                 }
@@ -634,7 +634,7 @@ namespace middleware.galtavex.com
                 }
                 catch (Exception ex)
                 {
-                    Angel.IOT3.Common.Utility.LogTxt.Write("ERROR to: SetRuleTriggerOne" + ex.InnerException);
+                    Angel.IOT3.Common.Utility.LogTxt.Write("ERROR to: SetRuleTriggerOne" + ex);
                 }
                 finally
                 {
@@ -778,7 +778,7 @@ namespace middleware.galtavex.com
                 {
                     configstring += ",\"icmdu\":[]";
                 }
-                if (!string.IsNullOrEmpty(model1.IcmdU))
+                if (!string.IsNullOrEmpty(model1.IspnU))
                 {
                     configstring += ",\"ispnu\":" + model1.IspnU;
                 }
@@ -841,7 +841,7 @@ namespace middleware.galtavex.com
                 }
                 catch (Exception ex)
                 {
-                    Angel.IOT3.Common.Utility.LogTxt.Write("SetRuleTriggerTwo ERROR to: " + ex.InnerException);
+                    Angel.IOT3.Common.Utility.LogTxt.Write("SetRuleTriggerTwo ERROR to: " + ex);
                 }
                 finally
                 {
@@ -941,7 +941,7 @@ namespace middleware.galtavex.com
                 }
                 catch (Exception ex)
                 {
-                    Angel.IOT3.Common.Utility.LogTxt.Write("EnableRule ERROR to: " + ex.InnerException);
+                    Angel.IOT3.Common.Utility.LogTxt.Write("EnableRule ERROR to: " + ex);
                 }
                 finally
                 {

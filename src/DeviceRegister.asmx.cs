@@ -249,8 +249,8 @@ namespace middleware.galtavex.com
                 {
                     return -4;
                 }
-                gatewychaijain = int.Parse(parenthid);
-                if (gatewychaijain < 1)
+                int.TryParse(parenthid, out gatewychaijain);
+                if (gatewychaijain < 1 || bllhost.GetRecordCount(" HID=" + gatewychaijain) < 1)
                 {
                     return -5;
                 }
@@ -496,7 +496,7 @@ namespace middleware.galtavex.com
 
             if (model.HID != null && model.HID > 0 && model.HID != null)
             {
-                var modellist = bllmodule.GetModelList(" HostID=" + (model.HostID), "");
+                var modellist = model.HostID > 0 ? bllmodule.GetModelList(" HostID=" + (model.HostID), "") : new List<Angel.IOT3.NodeModel.s30_Module> { model };
                 foreach (var item in modellist)
                 {
                     bllhostactuator.Delete(" ModuleID=" + (item.ID));
@@ -603,7 +603,7 @@ namespace middleware.galtavex.com
             catch (Exception ex)
             {
 
-                Angel.IOT3.Common.Utility.LogTxt.Write("getData ERROR to: " + ex.InnerException);
+                Angel.IOT3.Common.Utility.LogTxt.Write("getData ERROR to: " + ex);
 
             }
             finally

@@ -446,7 +446,7 @@ namespace middleware.galtavex.com
             }
             catch (Exception ex)
             {
-                LogTxt.Write("getData ERROR to: " + ex.InnerException);
+                LogTxt.Write("getData ERROR to: " + ex);
             }
             finally
             {

@@ -111,7 +111,7 @@ namespace middleware.galtavex.com
                 }
                 catch (Exception ex)
                 {
-                    LogTxt.Write("GetImgHexStr ERROR to: " + ex.InnerException);
+                    LogTxt.Write("GetImgHexStr ERROR to: " + ex);
                 }
                 finally
                 {

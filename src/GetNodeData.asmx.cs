@@ -67,7 +67,7 @@ namespace middleware.galtavex.com
                 }
                 catch (Exception ex)
                 {
-                    LogTxt.Write("GetNodeDatas ERROR to: " + ex.InnerException);
+                    LogTxt.Write("GetNodeDatas ERROR to: " + ex);
                 }
                 finally
                 {
@@ -340,7 +340,7 @@ namespace middleware.galtavex.com
                 }
                 catch (Exception ex)
                 {
-                    LogTxt.Write("ERROR to: GetSensorAdc:" + ex.InnerException);
+                    LogTxt.Write("ERROR to: GetSensorAdc:" + ex);
                 }
                 finally
                 {

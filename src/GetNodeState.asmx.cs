@@ -70,7 +70,7 @@ namespace middleware.galtavex.com
                 }
                 catch (Exception ex)
                 {
-                    LogTxt.Write("ERROR to: getDataswitches:"  + ex.InnerException);
+                    LogTxt.Write("ERROR to: getDataswitches:"  + ex);
                 }
                 finally
                 {
@@ -279,7 +279,7 @@ namespace middleware.galtavex.com
             }
             catch (Exception ex)
             {
-                LogTxt.Write("ERROR to: getNodeChange" + ex.InnerException);
+                LogTxt.Write("ERROR to: getNodeChange" + ex);
             }
             finally
             {

@@ -17,12 +17,19 @@ namespace middleware.galtavex.com
                 LogTxt.Write("Application_Start111111");
                 helper2.Connect(System.Configuration.ConfigurationManager.AppSettings["ReportServer"], 1883, "webapitest");
                 helper2.Subscribe("v1/n/rs/#");
+            }
+            catch (Exception ex)
+            {
+                LogTxt.Write("Application_Start " + ex.Message);
+            }
+            try
+            {
                 helper.Connect(System.Configuration.ConfigurationManager.AppSettings["ReportServer2"], 1883, "webapitest123");
                 helper.Subscribe("v1/n/rs/#");
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                LogTxt.Write("Application_Start " + ex.Message);
             }
             finally
             {

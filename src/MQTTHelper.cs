@@ -199,6 +199,7 @@ namespace middleware.galtavex.com
             {
                 client = null;
                 Thread.Sleep(110);
+                throw;
             }
         }
         /// <summary>

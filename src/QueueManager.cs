@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 
 namespace middleware.galtavex.com
 {
@@ -16,6 +17,7 @@ namespace middleware.galtavex.com
         public QueueManager() {
             LogTxt.Write("----------new QueueManager");
         }
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static QueueManager getInstance() {
             if (manager == null)
             {
@@ -27,13 +29,15 @@ namespace middleware.galtavex.com
         {
             new System.Threading.Thread(() =>
             {
+                lock (this)
                 foreach (KeyValuePair<string,StatusModel> kvp in activeRequets.ToList() ){
-                    if(kvp.Value.datetimestring.AddSeconds(10)> DateTime.Now ){
+                    if(kvp.Value.datetimestring.AddSeconds(10)< DateTime.Now ){
                         activeRequets.Remove(kvp.Key);
                     }
                 }
             }).Start();
         }
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void addRequest(StatusModel sm) {
             requestLocks.Add(sm);
             if (sm.subtopic.StartsWith("v1/n/rs/"))
@@ -52,6 +56,7 @@ namespace middleware.galtavex.com
                 LogTxt.Write("----------addRequest " + sm.subtopic + " "+ requestLocks.Count); 
             }
         }
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void removeRequest(StatusModel sm)
         {
             if (requestLocks.Contains(sm))
@@ -93,6 +98,7 @@ namespace middleware.galtavex.com
         /// <param name="node"></param>
         /// <param name="mqStr"></param>
         /// <param name="topic"></param>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void insertData(string node,string mqStr ,string topic)
         {
             LogTxt.Write("----------1111111insertsata"); 

@@ -148,7 +148,7 @@ namespace middleware.galtavex.com
                 }
                 catch (Exception ex2)
                 {
-                    Angel.IOT3.Common.Utility.LogTxt.Write("ERROR to: SetOneDeviceStateImmediately:" + ex2.InnerException);
+                    Angel.IOT3.Common.Utility.LogTxt.Write("ERROR to: SetOneDeviceStateImmediately:" + ex2);
 
                 }
                 finally
@@ -254,7 +254,7 @@ namespace middleware.galtavex.com
                 }
                 catch (Exception ex2)
                 {
-                    Angel.IOT3.Common.Utility.LogTxt.Write("ERROR to: LedCtr:" + ex2.InnerException);
+                    Angel.IOT3.Common.Utility.LogTxt.Write("ERROR to: LedCtr:" + ex2);
 
                 }
                 finally
@@ -344,7 +344,7 @@ namespace middleware.galtavex.com
                 }
                 catch (Exception ex2)
                 {
-                    Angel.IOT3.Common.Utility.LogTxt.Write("ERROR to: SetDevicesStateImmediately:" + ex2.InnerException);
+                    Angel.IOT3.Common.Utility.LogTxt.Write("ERROR to: SetDevicesStateImmediately:" + ex2);
                 }
                 finally
                 {
@@ -429,7 +429,7 @@ namespace middleware.galtavex.com
                     }
                     catch (Exception ex2)
                     {
-                        Angel.IOT3.Common.Utility.LogTxt.Write("ERROR to: ClearMask" + ex2.InnerException);
+                        Angel.IOT3.Common.Utility.LogTxt.Write("ERROR to: ClearMask" + ex2);
 
                     }
                     finally
@@ -467,7 +467,7 @@ namespace middleware.galtavex.com
                         }
                         catch (Exception ex2)
                         {
-                            Angel.IOT3.Common.Utility.LogTxt.Write("ERROR to: ClearMask" + ex2.InnerException);
+                            Angel.IOT3.Common.Utility.LogTxt.Write("ERROR to: ClearMask" + ex2);
 
                         }
                         finally
@@ -522,7 +522,7 @@ namespace middleware.galtavex.com
                             }
                             catch (Exception ex2)
                             {
-                                Angel.IOT3.Common.Utility.LogTxt.Write("ERROR to: ClearMask:" + ex2.InnerException);
+                                Angel.IOT3.Common.Utility.LogTxt.Write("ERROR to: ClearMask:" + ex2);
 
                             }
                             finally
@@ -565,7 +565,7 @@ namespace middleware.galtavex.com
                             }
                             catch (Exception ex2)
                             {
-                                Angel.IOT3.Common.Utility.LogTxt.Write("ERROR to: ClearMask:" + ex2.InnerException);
+                                Angel.IOT3.Common.Utility.LogTxt.Write("ERROR to: ClearMask:" + ex2);
 
                             }
                             finally
@@ -608,7 +608,7 @@ namespace middleware.galtavex.com
                             }
                             catch (Exception ex2)
                             {
-                                Angel.IOT3.Common.Utility.LogTxt.Write("ERROR to: ClearMask:" + ex2.InnerException);
+                                Angel.IOT3.Common.Utility.LogTxt.Write("ERROR to: ClearMask:" + ex2);
 
                             }
                             finally

@@ -88,6 +88,7 @@ namespace middleware.galtavex.com
                 s30_NodeSensor nodesensor = sesnodelist[0];
 
                 s30_HostSensor hsrmodel = bllhostsensor.GetModel("HSID=" + nodesensor.CellID, "");
+                if (hsrmodel == null) { return ""; }
                 string strDefaultMarket = "";
                 if (!string.IsNullOrWhiteSpace(hsrmodel.DefaultMarket))
                 {                                  
@@ -162,7 +163,7 @@ namespace middleware.galtavex.com
                 }
                 catch (Exception ex4)
                 {
-                    LogTxt.Write("ERROR to: SetNodeCalibration" + ex4.InnerException);
+                    LogTxt.Write("ERROR to: SetNodeCalibration" + ex4);
                 }
                 finally
                 { 

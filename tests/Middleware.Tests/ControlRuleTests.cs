@@ -21,11 +21,12 @@ public class ControlRuleTests
     public void FertigationTemplatesAreTheNodesOwn()
     {
         var node = Seed.Node();
-        int[] ids = Enumerable.Range(1, 3).Select(i => Db.Id("insert into s30_ControlRuleTemplate (TemplateID, ContentText) values (@p0, 'text') returning ID", "T" + i)).ToArray();
+        int[] ids = Enumerable.Range(1, 3).Select(i => Db.Id("insert into s30_ControlRuleTemplate (TemplateID, ContentText) values (@p0, @p1) returning ID", "T" + i, "say \"" + i + "\" \\\n")).ToArray();
         Db.Rows("update Node set Ruletemplates=@p0 where NodeNo=@p1", "," + ids[0] + "," + ids[2] + ",", node.NodeNo);
         var answer = Site.Json("ControlRule", "getShuiFeiTemplates", "nodeunique", node.UniqueID).AsArray();
         Assert.Equal(new[] { ids[0].ToString(), ids[2].ToString() }, answer.Select(t => (string)t["ID"]).Order());
         Assert.Equal("T3", (string)answer.Single(t => (string)t["ID"] == ids[2].ToString())["TemplateID"]);
+        Assert.Equal("say \"3\" \\\n", (string)answer.Single(t => (string)t["ID"] == ids[2].ToString())["ContentText"]);
     }
 
     [Fact]

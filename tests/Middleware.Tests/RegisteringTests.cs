@@ -70,6 +70,7 @@ public class RegisteringTests
         Assert.Equal(-2, Registration.Regist("no-such-mac", account, "1"));
         Assert.Equal(-4, Registration.Regist(mac, account, " "));
         Assert.Equal(-5, Registration.Regist(mac, account, "0"));
+        Assert.Equal(-5, Registration.Regist(mac, account, int.MaxValue.ToString()));
         Registration.Regist(mac, account, Seed.Node().HID.ToString());
         Assert.Equal(-3, Registration.Regist(mac, account, "1"));
     }
@@ -84,6 +85,13 @@ public class RegisteringTests
         Assert.Equal(0, Db.Id("select (select count(*) from s30_NodeSensor where NodeNo=@p0) + (select count(*) from s30_NodeActuator where NodeNo=@p0)", nodeNo));
         Assert.Equal(new object[] { 1, 0, "" }, Db.Rows("select States, HostID, AllAddr from s30_Module where MacAddr=@p0", mac).Single());
         Assert.Equal("-1", Site.Call("DeviceRegister", "RemoveRegisterModule", "macaddress", "no-such-mac"));
+
+        // a new-style module that was never registered undoes only itself, not every module with HostID 0
+        string gatewayMac = Registration.Module(true), other = Registration.Module(false);
+        Db.Rows("update s30_Module set HostID=0, States=0, AllAddr='zb/x' where MacAddr in (@p0, @p1)", gatewayMac, other);
+        Assert.Equal("1", Site.Call("DeviceRegister", "RemoveRegisterModule", "macaddress", gatewayMac));
+        Assert.Equal(new object[] { 1, 0, "" }, Db.Rows("select States, HostID, AllAddr from s30_Module where MacAddr=@p0", gatewayMac).Single());
+        Assert.Equal(new object[] { 0, 0, "zb/x" }, Db.Rows("select States, HostID, AllAddr from s30_Module where MacAddr=@p0", other).Single());
     }
 
     [Fact]
