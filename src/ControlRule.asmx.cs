@@ -494,7 +494,6 @@ namespace middleware.galtavex.com
                     {
                         return "{\"status\":\"-1\"}";
                     }
-                    JavaScriptSerializer serializer = new JavaScriptSerializer();
                     var stusObj = JObject.Parse(status.status);
                     if (int.Parse(stusObj["status"].ToString()) >= 0)
                     {
@@ -647,7 +646,6 @@ namespace middleware.galtavex.com
                 {
                     return "";
                 }
-                JavaScriptSerializer serializer = new JavaScriptSerializer();
                 var stusObj = JObject.Parse(status.status);
                 if (int.Parse(stusObj["status"].ToString()) < 0)
                 {
@@ -854,7 +852,6 @@ namespace middleware.galtavex.com
                 {
                     return "";
                 }
-                JavaScriptSerializer serializer = new JavaScriptSerializer();
                 var stusObj = JObject.Parse(status.status);
                 if (int.Parse(stusObj["status"].ToString()) < 0)
                 {

@@ -226,7 +226,7 @@ namespace middleware.galtavex.com
             }
             int gatewychaijain = 0;
 
-            if (module.HID != null && module.HID > 0 && module.HID != null)
+            if (module.HID != null && module.HID > 0)
             {
                 #region 处理新版设备注册，创建网关
                 Angel.IOT3.NodeModel.s30_Host s30host = new Angel.IOT3.NodeModel.s30_Host();
@@ -314,7 +314,7 @@ namespace middleware.galtavex.com
                     addrstr = module.AllAddr + "/" + item.Addr.ToString();
                 }
                 //继电器数据类型
-                if (int.Parse((item.SensorTypeID).ToString()) == -1)
+                if (item.SensorTypeID == -1)
                 {
                     #region 处理继电器
                     relaconfiguration = relaconfiguration + "{\"addr\": \"" + addrstr + "\",\"name\": \"-adc(-2)\",\"text\": \"" + item.SensorName + "\"}" + ",";
@@ -351,7 +351,7 @@ namespace middleware.galtavex.com
                     #endregion
                 }
                 //传感器数据类型
-                else if (int.Parse((item.SensorTypeID).ToString()) > 0)
+                else if (item.SensorTypeID > 0)
                 {
                     #region 处理传感器数据类型
                     sensorconfiguration = sensorconfiguration + "{\"addr\": \"" + addrstr + "\",\"name\": \"0\",\"text\": \"" + item.SensorName + "\",\"unit\": \"" + item.Unit + "\"}" + ",";
@@ -430,7 +430,7 @@ namespace middleware.galtavex.com
             relaconfiguration = relaconfiguration.TrimEnd(',').TrimStart(',');
             if (!string.IsNullOrWhiteSpace(relaypowerconfiguration) && !string.IsNullOrWhiteSpace(actconfiguration) && !string.IsNullOrWhiteSpace(relaconfiguration))
             {
-                bttpir = "{\"cmd\":\"write\",\"groupid\":\"" + node.UniqueID + "\",\"index\":\"" + (6000000 + int.Parse(node.NodeNo.ToString())) + "\",\"port\":\"" + Port + "\",\"interval\": \"-1\",\"server\":\"" + IP + "\",\"sender_type\": \"2\",\"topic\":\"v1/n/rs/%gid%\",\"topic_burst\": \"v1/n/%gid%/switches/r\",\"topic_burst_ack\":\"v1/n/%gid%/switches/r/ack\",\"topic_set\":\"v1/n/%gid%/switches/w\",\"topic_set_ack\":\"v1/n/%gid%/switches/w/ack\",\"topic_edt\":\"v1/n/%gid%/edit/rly\",\"topic_edt_ack\":\"v1/n/%gid%/edit/rly/ack\",\"alias\": {\"speed\": \"interval\",\"ip\":\"server\",\"port\": \"port\"},\"format\": {\"values\":[" + actconfiguration.TrimEnd(',').TrimStart(',') + "]},\"sensors\":[" + relaypowerconfiguration.TrimEnd(',').TrimStart(',') + "]}";
+                bttpir = "{\"cmd\":\"write\",\"groupid\":\"" + node.UniqueID + "\",\"index\":\"" + (6000000 + node.NodeNo) + "\",\"port\":\"" + Port + "\",\"interval\": \"-1\",\"server\":\"" + IP + "\",\"sender_type\": \"2\",\"topic\":\"v1/n/rs/%gid%\",\"topic_burst\": \"v1/n/%gid%/switches/r\",\"topic_burst_ack\":\"v1/n/%gid%/switches/r/ack\",\"topic_set\":\"v1/n/%gid%/switches/w\",\"topic_set_ack\":\"v1/n/%gid%/switches/w/ack\",\"topic_edt\":\"v1/n/%gid%/edit/rly\",\"topic_edt_ack\":\"v1/n/%gid%/edit/rly/ack\",\"alias\": {\"speed\": \"interval\",\"ip\":\"server\",\"port\": \"port\"},\"format\": {\"values\":[" + actconfiguration.TrimEnd(',').TrimStart(',') + "]},\"sensors\":[" + relaypowerconfiguration.TrimEnd(',').TrimStart(',') + "]}";
 
                 bttpirpower = "{\"cmd\":\"write\",\"groupid\":\"" + node.UniqueID + "\",\"index\":\"" + node.NodeNo + "\",\"relaies\": [" + relaconfiguration.TrimEnd(',').TrimStart(',') + "]}";
             }
@@ -458,7 +458,6 @@ namespace middleware.galtavex.com
 
             module.HostID = gatewychaijain;
             module.States = (int)ModuleState.Registered;
-            module.AllAddr = module.AllAddr;
             bllmodule.Update(module);
 
             return nodemodel.NodeNo;
@@ -494,7 +493,7 @@ namespace middleware.galtavex.com
                 return -1;
             }
 
-            if (model.HID != null && model.HID > 0 && model.HID != null)
+            if (model.HID != null && model.HID > 0)
             {
                 var modellist = model.HostID > 0 ? bllmodule.GetModelList(" HostID=" + (model.HostID), "") : new List<Angel.IOT3.NodeModel.s30_Module> { model };
                 foreach (var item in modellist)
@@ -1064,13 +1063,13 @@ namespace middleware.galtavex.com
                     //如果是网关上的节点直接从deviceinfo里面移除
                     if (node.ModuleID == gatewaydevice.ModuleID)
                     {
-                        string str = getData(gatewaydevice.UniqueID.ToString(), IP, Port, "v1/h/" + gatewaydevice.UniqueID + "/nodeid/config", "{\"cmd\":\"write\",\"nodes\": [\"\"]}");
+                        getData(gatewaydevice.UniqueID.ToString(), IP, Port, "v1/h/" + gatewaydevice.UniqueID + "/nodeid/config", "{\"cmd\":\"write\",\"nodes\": [\"\"]}");
                     }
                     else
                     {//如果是非网关节点先真正移除再更新固件信息
                         string NewNodeConfiguration = gatewaydevice.Nodeconfiguration.Replace("\"" + node.UniqueID + "\"", "").Replace(",,", ",").Replace("[,", "[").Replace(",]", "]");
 
-                        string qqqq = getData((gatewaydevice.UniqueID).ToString(), IP, Port, "v1/h/" + (gatewaydevice.UniqueID) + "/nodeid/config", NewNodeConfiguration);
+                        getData((gatewaydevice.UniqueID).ToString(), IP, Port, "v1/h/" + (gatewaydevice.UniqueID) + "/nodeid/config", NewNodeConfiguration);
                     }
 
 

@@ -113,7 +113,6 @@ namespace middleware.galtavex.com
                 else
                 {
                     //反序列化JSON
-                    JavaScriptSerializer serializer = new JavaScriptSerializer();
                     JObject tjo = JObject.Parse(recdata);
                     if (int.Parse(tjo["status"].ToString()) < 0)
                     {
@@ -154,7 +153,6 @@ namespace middleware.galtavex.com
                 else
                 {
                     //反序列化JSON
-                    JavaScriptSerializer serializer = new JavaScriptSerializer();
                     JObject tjo = JObject.Parse(recsensorshowconfigurationdata);
                     if (int.Parse(tjo["status"].ToString()) < 0)
                     {
@@ -198,7 +196,6 @@ namespace middleware.galtavex.com
                 else
                 {
                     //反序列化JSON
-                    JavaScriptSerializer serializer = new JavaScriptSerializer();
                     JObject tjo = JObject.Parse(recActuatorconfigurationdate);
                     if (int.Parse(tjo["status"].ToString()) < 0)
                     {
@@ -247,7 +244,6 @@ namespace middleware.galtavex.com
                 else
                 {
                     //反序列化JSON
-                    JavaScriptSerializer serializer = new JavaScriptSerializer();
                     JObject tjo = JObject.Parse(recRelayshowconfigurationdata);
                     if (int.Parse(tjo["status"].ToString()) < 0)
                     {
@@ -301,7 +297,6 @@ namespace middleware.galtavex.com
                 else
                 {
                     //反序列化JSON
-                    JavaScriptSerializer serializer = new JavaScriptSerializer();
                     JObject tjo = JObject.Parse(recBeatnfigurationdata);
                     if (int.Parse(tjo["status"].ToString()) < 0)
                     {
@@ -360,7 +355,6 @@ namespace middleware.galtavex.com
                 else
                 {
                     //反序列化JSON
-                    JavaScriptSerializer serializer = new JavaScriptSerializer();
                     JObject tjo = JObject.Parse(recNodeconfigurationdate);
                     if (int.Parse(tjo["status"].ToString()) < 0)
                     {

@@ -59,7 +59,6 @@ namespace middleware.galtavex.com
             bllapilog.Add(mapilog);
             #endregion
 
-            Random rd = new Random();
             try
             {
                 //取出中间件IP地址和端口

@@ -91,7 +91,7 @@ namespace middleware.galtavex.com
         [WebMethod(Description = "获取节点的所有数据，参数为节点号,如果返回的为空值或者不是5分钟之内的数据,说明设备当前不在线")]
         public string GetOneNodeData(string uniqueid)
         {
-            HttpRequest httpreq = System.Web.HttpContext.Current.Request as HttpRequest;
+            HttpRequest httpreq = System.Web.HttpContext.Current.Request;
             string ip = httpreq.ServerVariables.Get("Remote_Addr").ToString();
 
             Angel.IOT3.UserModel.iot_APILog loglocate = new Angel.IOT3.UserModel.iot_APILog();
@@ -108,7 +108,7 @@ namespace middleware.galtavex.com
         [WebMethod(Description = "获取节点的所有数据，参数为节点号,如果返回的为空值或者不是5分钟之内的数据,说明设备当前不在线")]
         public string GetOneNodeDataForce(string uniqueid)
         {
-            HttpRequest httpreq = System.Web.HttpContext.Current.Request as HttpRequest;
+            HttpRequest httpreq = System.Web.HttpContext.Current.Request;
             string ip = httpreq.ServerVariables.Get("Remote_Addr").ToString();
 
             Angel.IOT3.UserModel.iot_APILog loglocate = new Angel.IOT3.UserModel.iot_APILog();
@@ -183,7 +183,6 @@ namespace middleware.galtavex.com
                 //判断本地文件数据是否过期，及设备是否在线,如果设备不在线，则请求mosquitto broker
                 if (resutl.Length > 0)
                 {
-                    JavaScriptSerializer JavaScriptSerializer = new JavaScriptSerializer();
                     JObject dbinfo = JObject.Parse(resutl);
                     if (dbinfo["data"]["e"] != null && !dbinfo["data"]["e"].ToString().Equals("#es") && int.Parse(dbinfo["data"]["e"].ToString()) < 0)
                     {
@@ -224,7 +223,7 @@ namespace middleware.galtavex.com
         [WebMethod(Description = "获取节点的所有数据，参数为节点号,如果返回的为空值或者不是5分钟之内的数据,说明设备当前不在线")]
         public string GetOneSensorData(string uniqueid, int sensorno, int channel = 0)
         {
-            HttpRequest httpreq = System.Web.HttpContext.Current.Request as HttpRequest;
+            HttpRequest httpreq = System.Web.HttpContext.Current.Request;
             string ip = httpreq.ServerVariables.Get("Remote_Addr").ToString();
 
             Angel.IOT3.UserModel.iot_APILog loglocate = new Angel.IOT3.UserModel.iot_APILog();
@@ -242,7 +241,6 @@ namespace middleware.galtavex.com
                 if (returnstr.Length < 1)
                     return "";
 
-                JavaScriptSerializer JavaScriptSerializer = new JavaScriptSerializer();
                 JObject dbinfo = JObject.Parse(returnstr);
 
                 string jsondata = "{\"uniqueid\":\"" + uniqueid + "\",\"data\":\"" +
@@ -258,7 +256,6 @@ namespace middleware.galtavex.com
 
         }
 
-        static Random ran = new Random();
 
 
 
@@ -266,7 +263,7 @@ namespace middleware.galtavex.com
         public string GetSensorAdc(string uniqueid, int sensor, int channel = 0)
         {
 
-            HttpRequest httpreq = System.Web.HttpContext.Current.Request as HttpRequest;
+            HttpRequest httpreq = System.Web.HttpContext.Current.Request;
             string ip = httpreq.ServerVariables.Get("Remote_Addr").ToString();
 
             Angel.IOT3.UserModel.iot_APILog loglocate = new Angel.IOT3.UserModel.iot_APILog();

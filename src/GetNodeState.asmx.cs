@@ -92,7 +92,7 @@ namespace middleware.galtavex.com
         public string GetOneNodeDevicesState(string uniqueid)
         {
 
-            HttpRequest httpreq = System.Web.HttpContext.Current.Request as HttpRequest;
+            HttpRequest httpreq = System.Web.HttpContext.Current.Request;
             string ip = httpreq.ServerVariables.Get("Remote_Addr").ToString();
 
             Angel.IOT3.UserModel.iot_APILog loglocate = new Angel.IOT3.UserModel.iot_APILog();
@@ -113,7 +113,7 @@ namespace middleware.galtavex.com
         public string GetOneNodeDevicesStateForce(string uniqueid)
         {
 
-            HttpRequest httpreq = System.Web.HttpContext.Current.Request as HttpRequest;
+            HttpRequest httpreq = System.Web.HttpContext.Current.Request;
             string ip = httpreq.ServerVariables.Get("Remote_Addr").ToString();
 
             Angel.IOT3.UserModel.iot_APILog loglocate = new Angel.IOT3.UserModel.iot_APILog();
@@ -198,7 +198,7 @@ namespace middleware.galtavex.com
         public string GetNodeOneDeviceState(string uniqueid, int deviceno)
         {
 
-            HttpRequest httpreq = System.Web.HttpContext.Current.Request as HttpRequest;
+            HttpRequest httpreq = System.Web.HttpContext.Current.Request;
             string ip = httpreq.ServerVariables.Get("Remote_Addr").ToString();
 
             Angel.IOT3.UserModel.iot_APILog loglocate = new Angel.IOT3.UserModel.iot_APILog();
@@ -216,7 +216,6 @@ namespace middleware.galtavex.com
                 if (returnstr.Length < 1)
                     return "";
 
-                JavaScriptSerializer JavaScriptSerializer = new JavaScriptSerializer();
                 JObject dbinfo = JObject.Parse(returnstr);
                 string tempdata = dbinfo["data"]["values"].ToString();
                 string ndata = tempdata.Replace('[', ' ').Replace(']', ' ').Replace('\r', ' ').Replace('\n', ' ').Replace('\"', ' ');
@@ -236,7 +235,6 @@ namespace middleware.galtavex.com
 
         }
 
-        static Random ran = new Random();
         /// <summary>
         /// 获取节点订阅的主题
         /// </summary>
@@ -246,7 +244,7 @@ namespace middleware.galtavex.com
         [WebMethod]
         public string getNodeChange(string nodeunique, string id)
         {
-            HttpRequest httpreq = System.Web.HttpContext.Current.Request as HttpRequest;
+            HttpRequest httpreq = System.Web.HttpContext.Current.Request;
             string ip = httpreq.ServerVariables.Get("Remote_Addr").ToString();
 
             Angel.IOT3.UserModel.iot_APILog loglocate = new Angel.IOT3.UserModel.iot_APILog();

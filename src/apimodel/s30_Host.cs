@@ -13,9 +13,7 @@ namespace middleware.galtavex.com.apimodel
             this.HID = tmp.HID;
             this.UniqueID = tmp.UniqueID;
             this.Name = tmp.Name.Replace("\\", "\\\\").Replace("\"", "\\\"");
-            DateTime iexplodeTime = tmp.CreateTime;
             this.CreateTime = Angel.IOT3.Common.Utility.TimeSpanHelper.ConvertDataTimeLong(tmp.CreateTime);
-            DateTime iplanttingTime = tmp.EditTime;
             this.EditTime = Angel.IOT3.Common.Utility.TimeSpanHelper.ConvertDataTimeLong(tmp.EditTime);
             this.ModuleID = tmp.ModuleID;
             this.Nodeconfiguration = tmp.Nodeconfiguration.Replace("\\", "\\\\").Replace("\"", "\\\"");
