@@ -70,9 +70,9 @@ namespace middleware.galtavex.com
             }
             string templates = "-1,";
             templates += model.Ruletemplates.Trim().TrimStart(',').TrimEnd(',');
-            var tt = bllcontrolruletemplate.GetModelList("ID in (" + templates.Trim().TrimStart(',').TrimEnd(',') + ")");
+            var templatelist = bllcontrolruletemplate.GetModelList("ID in (" + templates.Trim().TrimStart(',').TrimEnd(',') + ")");
             StringBuilder sb = new StringBuilder();
-            foreach (var item in tt)
+            foreach (var item in templatelist)
             {
                 sb.Append("{\"ID\":\"" + item.ID + "\",\"TemplateID\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(item.TemplateID) + "\",\"ContentText\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(item.ContentText) + "\"},");
             }
@@ -120,9 +120,9 @@ namespace middleware.galtavex.com
                 string des = "";
                 string src = "";
                 var deviceactuators = blls30nodeactuator.GetModelList(" 1=1 And NodeNo =" + model.NodeNo);
-                string macaddress_in = "";
-                string macaddress_out = "";
-                var devicenos_in = icmd_in.Trim().TrimStart('[').TrimEnd(']').TrimEnd(',').TrimStart(',').Split(',');
+                string devicenos_in = "";
+                string devicenos_out = "";
+                var icmds_in = icmd_in.Trim().TrimStart('[').TrimEnd(']').TrimEnd(',').TrimStart(',').Split(',');
                 var actuators_shuif = deviceactuators.Where(r => r.DeviceType == -501).OrderBy(r => r.DeviceNo);//水机及关联
                 var actuators_feij = deviceactuators.Where(r => r.DeviceType == -503).OrderBy(r => r.DeviceNo);//肥机及关联
                 string iaddr_in = "";//控制地址,入参
@@ -130,29 +130,29 @@ namespace middleware.galtavex.com
                 foreach (var item in actuators_shuif)
                 {
                     iaddr_in += "\"" + item.Address + "\",";
-                    if (j >= devicenos_in.Length)
+                    if (j >= icmds_in.Length)
                     {
                         return "";
                     }
-                    else if (int.Parse(devicenos_in[j]) == 1)
+                    else if (int.Parse(icmds_in[j]) == 1)
                     {
                         src += item.ActuatorName + ",";
                     }
-                    macaddress_in += item.DeviceNo + ",";
+                    devicenos_in += item.DeviceNo + ",";
                     j++;
                 }
                 foreach (var item in actuators_feij)
                 {
                     iaddr_in += "\"" + item.Address + "\",";
-                    if (j >= devicenos_in.Length)
+                    if (j >= icmds_in.Length)
                     {
                         return "";
                     }
-                    macaddress_in += item.DeviceNo + ",";
+                    devicenos_in += item.DeviceNo + ",";
                     j++;
                 }
                 iaddr_in = iaddr_in.TrimEnd(',').Trim();
-                var devicenos_out = icmd_out.Trim().TrimStart('[').TrimEnd(']').TrimEnd(',').TrimStart(',').Split(',');
+                var icmds_out = icmd_out.Trim().TrimStart('[').TrimEnd(']').TrimEnd(',').TrimStart(',').Split(',');
                 var actuators_ecb = deviceactuators.Where(r => r.DeviceType == -502).OrderBy(r => r.DeviceNo);//EC阀及关联
                 string iaddr_out = "";//控制地址 ,出参
                 int k = 0;
@@ -163,15 +163,15 @@ namespace middleware.galtavex.com
                 foreach (var item in actuators_ecb)
                 {
                     iaddr_out += "\"" + item.Address + "\",";
-                    if (k >= devicenos_out.Length)
+                    if (k >= icmds_out.Length)
                     {
                         return "";
                     }
-                    else if (int.Parse(devicenos_out[k]) == 1)
+                    else if (int.Parse(icmds_out[k]) == 1)
                     {
                         des += item.ActuatorName + ",";
                     }
-                    macaddress_out += item.DeviceNo + ",";
+                    devicenos_out += item.DeviceNo + ",";
                     k++;
                 }
                 var feecs = blls30nodesensor.GetModelList(" 1=1 And NodeNo =" + model.NodeNo + " and SensorTypeID=1001");
@@ -203,14 +203,14 @@ namespace middleware.galtavex.com
                 s30_ControlAction controlmodel = new s30_ControlAction();
                 controlmodel.Mtype = 0; //1 触发1，2触发2，3校准开始，4校准结束
                 controlmodel.Tmplid = tmplid;
-                controlmodel.DeviceNos = macaddress_in;
+                controlmodel.DeviceNos = devicenos_in;
                 controlmodel.Icmd = icmd_in;
                 controlmodel.Fssr = "";
                 controlmodel.NodeSensors = "";
                 controlmodel.Icmp = "";
                 controlmodel.Fvl = "";
                 controlmodel.Ilgc = "";
-                controlmodel.DeviceNosU = macaddress_out;
+                controlmodel.DeviceNosU = devicenos_out;
                 controlmodel.IcmdU = icmd_out;
                 controlmodel.Ispn = "";
                 controlmodel.IspnU = "";
@@ -243,7 +243,7 @@ namespace middleware.galtavex.com
                 try
                 {
                     helper.getData(IP, Port, "v1/n/" + nodeunique + "/t/ack",
-                   "v1/n/" + nodeunique + "/t", configstring.ToString());
+                   "v1/n/" + nodeunique + "/t", configstring);
                     QueueManager.getInstance().addRequest(status);
                     Angel.IOT3.Common.Utility.LogTxt.Write("----------1 SetShuiFeiRule" + System.DateTime.Now);
                     int seconds = 0;
@@ -346,7 +346,7 @@ namespace middleware.galtavex.com
                 configstring += ",\"icmd\":" + icmd + ",\"ispn\":" + ispn + "}";
                 model1.Configuration = configstring;
                 blls30controlaction.Update(model1, "ID=" + model1.ID, "NodeUnique,DeviceNos,Mtype,Tmplid,Icmd,Ispn,Idays,Itime,Configuration,Fssr,NodeSensors,Icmp,Fvl,Ilgc,DeviceNosU,IcmdU,IspnU,StartFlag");
-                Angel.IOT3.Common.Utility.LogTxt.Write("SetRuleTiming called !" + uniqueid + " " + configstring.ToString());
+                Angel.IOT3.Common.Utility.LogTxt.Write("SetRuleTiming called !" + uniqueid + " " + configstring);
                 StatusModel status = new StatusModel();
                 status.nodeUnique = uniqueid;
                 status.subtopic = "v1/n/" + uniqueid + "/t/ack";
@@ -354,7 +354,7 @@ namespace middleware.galtavex.com
                 try
                 {
                     helper.getData(IP, Port, "v1/n/" + uniqueid + "/t/ack",
-                  "v1/n/" + uniqueid + "/t", configstring.ToString());
+                  "v1/n/" + uniqueid + "/t", configstring);
                     QueueManager.getInstance().addRequest(status);
                     Angel.IOT3.Common.Utility.LogTxt.Write("----------1 SetRuleTiming" + System.DateTime.Now);
                     int seconds = 0;
@@ -409,10 +409,10 @@ namespace middleware.galtavex.com
                 {
                     strWhere = " 1=1 And NodeUnique ='" + SqlText(uniqueid) + "'";
                 }
-                var tt = blls30controlaction.GetModelList(strWhere, "ID,NodeUnique,DeviceNos,Mtype,Tmplid,Icmd,Ispn,Idays,Itime,Configuration,Fssr,NodeSensors,Icmp,Fvl,Ilgc,DeviceNosU,IcmdU,IspnU,StartFlag,DeviceNames");
+                var rules = blls30controlaction.GetModelList(strWhere, "ID,NodeUnique,DeviceNos,Mtype,Tmplid,Icmd,Ispn,Idays,Itime,Configuration,Fssr,NodeSensors,Icmp,Fvl,Ilgc,DeviceNosU,IcmdU,IspnU,StartFlag,DeviceNames");
                 JavaScriptSerializer serializer = new JavaScriptSerializer();
                 serializer.RegisterConverters(new JavaScriptConverter[]{ });
-                return serializer.Serialize(tt);
+                return serializer.Serialize(rules);
             }
             catch (Exception ex)
             {
@@ -620,7 +620,7 @@ namespace middleware.galtavex.com
                 try
                 {
                     helper.getData(IP, Port, "v1/n/" + uniqueid + "/t/ack",
-                          "v1/n/" + uniqueid + "/t", configstring.ToString());
+                          "v1/n/" + uniqueid + "/t", configstring);
                     QueueManager.getInstance().addRequest(status);
                     Angel.IOT3.Common.Utility.LogTxt.Write("----------1 SetRuleTriggerOne" + System.DateTime.Now);
                     int seconds = 0;
@@ -826,7 +826,7 @@ namespace middleware.galtavex.com
                 try
                 {
                     helper.getData(IP, Port, "v1/n/" + uniqueid + "/t/ack",
-                          "v1/n/" + uniqueid + "/t", configstring.ToString());
+                          "v1/n/" + uniqueid + "/t", configstring);
                     QueueManager.getInstance().addRequest(status);
                     Angel.IOT3.Common.Utility.LogTxt.Write("----------1 SetRuleTriggerTwo" + System.DateTime.Now);
                     int seconds = 0;
@@ -907,14 +907,14 @@ namespace middleware.galtavex.com
                         Port = mqttmode.Port.ToString();
                     }
                 }
-                var configstring = JObject.Parse(model.Configuration.Trim());
-                if (configstring["start_flag"] == null)//判断json对象是否存在指定的键
+                var configjson = JObject.Parse(model.Configuration.Trim());
+                if (configjson["start_flag"] == null)//判断json对象是否存在指定的键
                 {
-                    configstring.Add("start_flag", startflag.ToString());
+                    configjson.Add("start_flag", startflag.ToString());
                 }
                 else
                 {
-                    configstring["start_flag"] = startflag.ToString();
+                    configjson["start_flag"] = startflag.ToString();
                 }
                 model.StartFlag = startflag;
                 blls30controlaction.Update(model, "ID=" + model.ID, "StartFlag");
@@ -925,7 +925,7 @@ namespace middleware.galtavex.com
                 try
                 {
                     helper.getData(IP, Port, "v1/n/" + model.NodeUnique + "/t/ack",
-                          "v1/n/" + model.NodeUnique + "/t", configstring.ToString().Replace("\r\n", "").Replace("\n", "").Replace(" ", ""));
+                          "v1/n/" + model.NodeUnique + "/t", configjson.ToString().Replace("\r\n", "").Replace("\n", "").Replace(" ", ""));
                     QueueManager.getInstance().addRequest(status);
                     Angel.IOT3.Common.Utility.LogTxt.Write("----------1 EnableRule " + System.DateTime.Now);
                     int seconds = 0;
@@ -981,9 +981,9 @@ namespace middleware.galtavex.com
             {
                 ss += "{\"NodeNo\":\"" + item.NodeNo + "\",\"UniqueID\":\"" + item.UniqueID + "\",\"Devices\":[";
                 var list = blls30nodesensor.GetModelList("NodeNo=" + item.NodeNo);
-                foreach (var str in list)
+                foreach (var sensor in list)
                 {
-                    ss += "{\"DeviceTypeNo\":\"" + str.SensorTypeID + "\",\"Channel\":\"" + str.Channel + "\",\"SensorName\":\"" + str.SensorName + "\",\"Unit\":\"" + str.Unit + "\",\"Address\":\"" + str.Address + "\"},";
+                    ss += "{\"DeviceTypeNo\":\"" + sensor.SensorTypeID + "\",\"Channel\":\"" + sensor.Channel + "\",\"SensorName\":\"" + sensor.SensorName + "\",\"Unit\":\"" + sensor.Unit + "\",\"Address\":\"" + sensor.Address + "\"},";
                 }
 
                 ss = ss.Trim().TrimEnd(',');

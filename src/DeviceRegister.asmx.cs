@@ -224,7 +224,7 @@ namespace middleware.galtavex.com
             {
                 return -3;
             }
-            int gatewychaijain = 0;
+            int gatewayhid = 0;
 
             if (module.HID != null && module.HID > 0)
             {
@@ -238,7 +238,7 @@ namespace middleware.galtavex.com
                 s30host.ServerID = 3;
                 s30host.AreaID = areaid;
 
-                gatewychaijain = bllhost.Add(s30host);
+                gatewayhid = bllhost.Add(s30host);
                 module.AllAddr = "";
                 #endregion
             }
@@ -249,8 +249,8 @@ namespace middleware.galtavex.com
                 {
                     return -4;
                 }
-                int.TryParse(parenthid, out gatewychaijain);
-                if (gatewychaijain < 1 || bllhost.GetRecordCount(" HID=" + gatewychaijain) < 1)
+                int.TryParse(parenthid, out gatewayhid);
+                if (gatewayhid < 1 || bllhost.GetRecordCount(" HID=" + gatewayhid) < 1)
                 {
                     return -5;
                 }
@@ -278,8 +278,8 @@ namespace middleware.galtavex.com
             }
 
             nodemodel.AreaID = areaid;
-            nodemodel.Location = moduletype.ModuleName.ToString() + nodemodel.NodeNo;
-            nodemodel.GatewayNo = gatewychaijain;
+            nodemodel.Location = moduletype.ModuleName + nodemodel.NodeNo;
+            nodemodel.GatewayNo = gatewayhid;
             nodemodel.Remark = "";
             nodemodel.ProductID = moduletype.ProductID;
             nodemodel.OnlineType = "zigbinee";
@@ -305,13 +305,13 @@ namespace middleware.galtavex.com
             foreach (s30_ModuleTypeInfo item in typeinfolist)
             {
                 string addrstr = "";
-                if (string.IsNullOrWhiteSpace(module.AllAddr.ToString()))
+                if (string.IsNullOrWhiteSpace(module.AllAddr))
                 {
-                    addrstr = item.Addr.ToString();
+                    addrstr = item.Addr;
                 }
                 else
                 {
-                    addrstr = module.AllAddr + "/" + item.Addr.ToString();
+                    addrstr = module.AllAddr + "/" + item.Addr;
                 }
                 //继电器数据类型
                 if (item.SensorTypeID == -1)
@@ -326,7 +326,7 @@ namespace middleware.galtavex.com
                     Angel.IOT3.NodeModel.s30_HostActuator model = new s30_HostActuator();
                     model.Address = addrstr;
                     model.DeviceNo = item.Channel;
-                    model.HID = gatewychaijain;
+                    model.HID = gatewayhid;
                     model.IsUsed = true;
                     model.ModuleID = module.ID;
                     model.Name = item.SensorName;
@@ -362,7 +362,7 @@ namespace middleware.galtavex.com
                     configuration = configuration + "{\"addr\":\"" + addrstr + "\",\"index\":\"" + (sensorindex) + "\",\"save\": \"0\",\"text\": \"" + item.SensorName + "\",\"unit\": \"" + item.Unit + "\",\"type\":\"float\"}" + ",";
                     #region 操作HostSensor
                     s30_HostSensor sensor = new s30_HostSensor();
-                    sensor.HID = gatewychaijain;
+                    sensor.HID = gatewayhid;
                     sensor.CreateTime = DateTime.Now;
                     sensor.EditTime = DateTime.Now;
                     sensor.ModuleID = module.ID;
@@ -393,7 +393,7 @@ namespace middleware.galtavex.com
             //修改设备属性值
             string IP = ConfigurationManager.AppSettings["IP"];
             string Port = ConfigurationManager.AppSettings["Port"];
-            Angel.IOT3.NodeModel.s30_Host gatewaydevice = bllhost.GetModel("HID=" + gatewychaijain, "");
+            Angel.IOT3.NodeModel.s30_Host gatewaydevice = bllhost.GetModel("HID=" + gatewayhid, "");
             if (gatewaydevice.ServerID > 1 && gatewaydevice.ServerID != null)
             {
                 var mqttServerModel = bllmqttserver.GetModel("ID=" + (gatewaydevice.ServerID), "IP,Port");
@@ -411,31 +411,31 @@ namespace middleware.galtavex.com
             sensorconfiguration = sensorconfiguration.TrimEnd(',').TrimStart(',');
 
 
-            string bttp = "";
-            string bttppower = "";
+            string senderjson = "";
+            string sensorshowjson = "";
             if (!string.IsNullOrWhiteSpace(configuration) && !string.IsNullOrWhiteSpace(sensorshowconfiguration) && !string.IsNullOrWhiteSpace(sensorconfiguration))
             {
                 sensorshowconfiguration = sensorshowconfiguration + ",\"e\":\"#es\",\"rtc\":\"0\"";
-                bttp = "{\"cmd\":\"write\",\"groupid\":\"" + node.UniqueID + "\",\"index\":\"" + node.NodeNo + "\",\"port\":\"" + Port + "\",\"interval\":\"" + module.Interval + "\",\"server\":\"" + IP + "\",\"sender_type\":\"1\",\"topic\":\"v1/n/s/%gid%\",\"topic_burst\":\"v1/n/%gid%/sensors/r\",\"topic_burst_ack\":\"v1/n/%gid%/sensors/r/ack\",\"topic_edt\":\"v1/n/%gid%/edit/ssr\",\"topic_edt_ack\":\"v1/n/%gid%/edit/ssr/ack\",\"topic_edt_ack\":\"v1/n/%gid%/edit/ssr/ack\",\"topic_beat\":\"v1/n/beat\",\"beat_format\":{\"id\":\"%gid%\"},\"beat_interval\":\"" + module.Interval + "\",\"alias\":{\"speed\":\"interval\",\"ip\":\"server\",\"port\":\"port\"},\"format\":{" + sensorshowconfiguration.TrimEnd(',').TrimStart(',') + "}, \"sensors\":[" + configuration.TrimEnd(',').TrimStart(',') + "]}";
+                senderjson = "{\"cmd\":\"write\",\"groupid\":\"" + node.UniqueID + "\",\"index\":\"" + node.NodeNo + "\",\"port\":\"" + Port + "\",\"interval\":\"" + module.Interval + "\",\"server\":\"" + IP + "\",\"sender_type\":\"1\",\"topic\":\"v1/n/s/%gid%\",\"topic_burst\":\"v1/n/%gid%/sensors/r\",\"topic_burst_ack\":\"v1/n/%gid%/sensors/r/ack\",\"topic_edt\":\"v1/n/%gid%/edit/ssr\",\"topic_edt_ack\":\"v1/n/%gid%/edit/ssr/ack\",\"topic_edt_ack\":\"v1/n/%gid%/edit/ssr/ack\",\"topic_beat\":\"v1/n/beat\",\"beat_format\":{\"id\":\"%gid%\"},\"beat_interval\":\"" + module.Interval + "\",\"alias\":{\"speed\":\"interval\",\"ip\":\"server\",\"port\":\"port\"},\"format\":{" + sensorshowconfiguration.TrimEnd(',').TrimStart(',') + "}, \"sensors\":[" + configuration.TrimEnd(',').TrimStart(',') + "]}";
 
-                bttppower = "{\"cmd\": \"write\",\"groupid\": \"" + node.UniqueID + "\",\"index\": \"" + node.NodeNo + "\",\"sensors\": [" + sensorconfiguration.TrimEnd(',').TrimStart(',') + "]}";
+                sensorshowjson = "{\"cmd\": \"write\",\"groupid\": \"" + node.UniqueID + "\",\"index\": \"" + node.NodeNo + "\",\"sensors\": [" + sensorconfiguration.TrimEnd(',').TrimStart(',') + "]}";
 
             }
 
 
-            string bttpir = "";
-            string bttpirpower = "";
+            string actuatorjson = "";
+            string relayshowjson = "";
             relaypowerconfiguration = relaypowerconfiguration.TrimEnd(',');
             actconfiguration = actconfiguration.TrimEnd(',').TrimStart(',');
             relaconfiguration = relaconfiguration.TrimEnd(',').TrimStart(',');
             if (!string.IsNullOrWhiteSpace(relaypowerconfiguration) && !string.IsNullOrWhiteSpace(actconfiguration) && !string.IsNullOrWhiteSpace(relaconfiguration))
             {
-                bttpir = "{\"cmd\":\"write\",\"groupid\":\"" + node.UniqueID + "\",\"index\":\"" + (6000000 + node.NodeNo) + "\",\"port\":\"" + Port + "\",\"interval\": \"-1\",\"server\":\"" + IP + "\",\"sender_type\": \"2\",\"topic\":\"v1/n/rs/%gid%\",\"topic_burst\": \"v1/n/%gid%/switches/r\",\"topic_burst_ack\":\"v1/n/%gid%/switches/r/ack\",\"topic_set\":\"v1/n/%gid%/switches/w\",\"topic_set_ack\":\"v1/n/%gid%/switches/w/ack\",\"topic_edt\":\"v1/n/%gid%/edit/rly\",\"topic_edt_ack\":\"v1/n/%gid%/edit/rly/ack\",\"alias\": {\"speed\": \"interval\",\"ip\":\"server\",\"port\": \"port\"},\"format\": {\"values\":[" + actconfiguration.TrimEnd(',').TrimStart(',') + "]},\"sensors\":[" + relaypowerconfiguration.TrimEnd(',').TrimStart(',') + "]}";
+                actuatorjson = "{\"cmd\":\"write\",\"groupid\":\"" + node.UniqueID + "\",\"index\":\"" + (6000000 + node.NodeNo) + "\",\"port\":\"" + Port + "\",\"interval\": \"-1\",\"server\":\"" + IP + "\",\"sender_type\": \"2\",\"topic\":\"v1/n/rs/%gid%\",\"topic_burst\": \"v1/n/%gid%/switches/r\",\"topic_burst_ack\":\"v1/n/%gid%/switches/r/ack\",\"topic_set\":\"v1/n/%gid%/switches/w\",\"topic_set_ack\":\"v1/n/%gid%/switches/w/ack\",\"topic_edt\":\"v1/n/%gid%/edit/rly\",\"topic_edt_ack\":\"v1/n/%gid%/edit/rly/ack\",\"alias\": {\"speed\": \"interval\",\"ip\":\"server\",\"port\": \"port\"},\"format\": {\"values\":[" + actconfiguration.TrimEnd(',').TrimStart(',') + "]},\"sensors\":[" + relaypowerconfiguration.TrimEnd(',').TrimStart(',') + "]}";
 
-                bttpirpower = "{\"cmd\":\"write\",\"groupid\":\"" + node.UniqueID + "\",\"index\":\"" + node.NodeNo + "\",\"relaies\": [" + relaconfiguration.TrimEnd(',').TrimStart(',') + "]}";
+                relayshowjson = "{\"cmd\":\"write\",\"groupid\":\"" + node.UniqueID + "\",\"index\":\"" + node.NodeNo + "\",\"relaies\": [" + relaconfiguration.TrimEnd(',').TrimStart(',') + "]}";
             }
 
-            var nodelist = blls30node.GetModelList(" GatewayNo=" + gatewychaijain);
+            var nodelist = blls30node.GetModelList(" GatewayNo=" + gatewayhid);
 
             string nodestr = "{ \"cmd\": \"write\", \"nodes\":[";
             foreach (var item in nodelist)
@@ -443,20 +443,20 @@ namespace middleware.galtavex.com
                 nodestr += "\"" + item.UniqueID + "\",";
             }
             nodestr = nodestr.TrimEnd(',').TrimStart(',') + "]}";
-            node.Configuration = bttp;
-            node.Actuatorconfiguration = bttpir;
-            node.Relayshowconfiguration = bttpirpower;
-            node.Sensorshowconfiguration = bttppower;
+            node.Configuration = senderjson;
+            node.Actuatorconfiguration = actuatorjson;
+            node.Relayshowconfiguration = relayshowjson;
+            node.Sensorshowconfiguration = sensorshowjson;
             blls30node.Update(node);
 
 
 
-            Angel.IOT3.NodeModel.s30_Host hostmodel = bllhost.GetModel("HID=" + gatewychaijain, "");
+            Angel.IOT3.NodeModel.s30_Host hostmodel = bllhost.GetModel("HID=" + gatewayhid, "");
             hostmodel.Nodeconfiguration = nodestr;
 
             bllhost.Update(hostmodel);
 
-            module.HostID = gatewychaijain;
+            module.HostID = gatewayhid;
             module.States = (int)ModuleState.Registered;
             bllmodule.Update(module);
 

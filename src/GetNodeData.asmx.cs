@@ -14,7 +14,7 @@ using Newtonsoft.Json.Linq;
 namespace middleware.galtavex.com
 {
     /// <summary>
-    /// GetNoeData 的摘要说明
+    /// GetNodeData 的摘要说明
     /// </summary>
     [WebService(Namespace = "http://tempuri.org/")]
     [WebServiceBinding(ConformsTo = WsiProfiles.BasicProfile1_1)]
@@ -94,14 +94,14 @@ namespace middleware.galtavex.com
             HttpRequest httpreq = System.Web.HttpContext.Current.Request;
             string ip = httpreq.ServerVariables.Get("Remote_Addr").ToString();
 
-            Angel.IOT3.UserModel.iot_APILog loglocate = new Angel.IOT3.UserModel.iot_APILog();
-            loglocate.AsmxURL = "GetNodeData";
-            loglocate.IP = ip;
-            loglocate.UseTime = DateTime.Now;
-            loglocate.WebURL = "middleware.galtavex.example";
-            loglocate.Method = "GetOneNodeData";
-            loglocate.Parameters = "uniqueid:" + uniqueid + ";";
-            bllapilog.Add(loglocate);
+            Angel.IOT3.UserModel.iot_APILog log = new Angel.IOT3.UserModel.iot_APILog();
+            log.AsmxURL = "GetNodeData";
+            log.IP = ip;
+            log.UseTime = DateTime.Now;
+            log.WebURL = "middleware.galtavex.example";
+            log.Method = "GetOneNodeData";
+            log.Parameters = "uniqueid:" + uniqueid + ";";
+            bllapilog.Add(log);
             return GetNodeDatas(uniqueid);
         }
 
@@ -111,20 +111,20 @@ namespace middleware.galtavex.com
             HttpRequest httpreq = System.Web.HttpContext.Current.Request;
             string ip = httpreq.ServerVariables.Get("Remote_Addr").ToString();
 
-            Angel.IOT3.UserModel.iot_APILog loglocate = new Angel.IOT3.UserModel.iot_APILog();
-            loglocate.AsmxURL = "GetNodeData";
-            loglocate.IP = ip;
-            loglocate.UseTime = DateTime.Now;
-            loglocate.WebURL = "middleware.galtavex.example";
-            loglocate.Method = "GetOneNodeDataForce";
-            loglocate.Parameters = "uniqueid:" + uniqueid + ";";
-            bllapilog.Add(loglocate);
+            Angel.IOT3.UserModel.iot_APILog log = new Angel.IOT3.UserModel.iot_APILog();
+            log.AsmxURL = "GetNodeData";
+            log.IP = ip;
+            log.UseTime = DateTime.Now;
+            log.WebURL = "middleware.galtavex.example";
+            log.Method = "GetOneNodeDataForce";
+            log.Parameters = "uniqueid:" + uniqueid + ";";
+            bllapilog.Add(log);
 
-            Node addnode = blls30node.GetModel("UniqueID='" + (uniqueid ?? "").Replace("'", "''") + "'");
-            if (addnode == null || addnode.NodeHostFlag != 3)
+            Node node = blls30node.GetModel("UniqueID='" + (uniqueid ?? "").Replace("'", "''") + "'");
+            if (node == null || node.NodeHostFlag != 3)
                 return " ";
 
-            s30_Host host = blls30host.GetModel("HID=" + addnode.GatewayNo, "");
+            s30_Host host = blls30host.GetModel("HID=" + node.GatewayNo, "");
             if (host == null)
                 return " ";
 
@@ -155,11 +155,11 @@ namespace middleware.galtavex.com
 
         public string GetNodeDatas(string uniqueid)
         {
-            Node addnode = blls30node.GetModel("UniqueID='" + (uniqueid ?? "").Replace("'", "''") + "'");
-            if (addnode == null || addnode.NodeHostFlag != 3)
+            Node node = blls30node.GetModel("UniqueID='" + (uniqueid ?? "").Replace("'", "''") + "'");
+            if (node == null || node.NodeHostFlag != 3)
                 return "";
 
-            s30_Host host = blls30host.GetModel("HID=" + addnode.GatewayNo, "");
+            s30_Host host = blls30host.GetModel("HID=" + node.GatewayNo, "");
             if (host == null)
                 return " ";
 
@@ -179,11 +179,11 @@ namespace middleware.galtavex.com
             {
                 //从本地txt文件中读数据
                 string fileurl = ConfigurationManager.AppSettings["datatext"] + "\\data\\" + uniqueid + ".txt";
-                string resutl = getfromtxt(fileurl);
+                string result = getfromtxt(fileurl);
                 //判断本地文件数据是否过期，及设备是否在线,如果设备不在线，则请求mosquitto broker
-                if (resutl.Length > 0)
+                if (result.Length > 0)
                 {
-                    JObject dbinfo = JObject.Parse(resutl);
+                    JObject dbinfo = JObject.Parse(result);
                     if (dbinfo["data"]["e"] != null && !dbinfo["data"]["e"].ToString().Equals("#es") && int.Parse(dbinfo["data"]["e"].ToString()) < 0)
                     {
                         return getData(HostIP, HostPort, uniqueid);
@@ -191,7 +191,7 @@ namespace middleware.galtavex.com
                     int timenow = Convert.ToInt32(GetTimeStamp(DateTime.Now));
                     int timedb = Convert.ToInt32(dbinfo["time"].ToString());
                     if (timenow - timedb < 300)
-                        return resutl;
+                        return result;
                     else
                     {
                         return getData(HostIP, HostPort, uniqueid);
@@ -226,14 +226,14 @@ namespace middleware.galtavex.com
             HttpRequest httpreq = System.Web.HttpContext.Current.Request;
             string ip = httpreq.ServerVariables.Get("Remote_Addr").ToString();
 
-            Angel.IOT3.UserModel.iot_APILog loglocate = new Angel.IOT3.UserModel.iot_APILog();
-            loglocate.AsmxURL = "GetNodeData";
-            loglocate.IP = ip;
-            loglocate.UseTime = DateTime.Now;
-            loglocate.WebURL = "middleware.galtavex.example";
-            loglocate.Method = "GetOneSensorData";
-            loglocate.Parameters = "uniqueid:" + uniqueid + ";sensorno:" + sensorno + ";channel:" + channel + ";"; 
-            bllapilog.Add(loglocate);
+            Angel.IOT3.UserModel.iot_APILog log = new Angel.IOT3.UserModel.iot_APILog();
+            log.AsmxURL = "GetNodeData";
+            log.IP = ip;
+            log.UseTime = DateTime.Now;
+            log.WebURL = "middleware.galtavex.example";
+            log.Method = "GetOneSensorData";
+            log.Parameters = "uniqueid:" + uniqueid + ";sensorno:" + sensorno + ";channel:" + channel + ";"; 
+            bllapilog.Add(log);
             try
             {
                 string sensortype = sensorno + "_" + channel;
@@ -266,24 +266,24 @@ namespace middleware.galtavex.com
             HttpRequest httpreq = System.Web.HttpContext.Current.Request;
             string ip = httpreq.ServerVariables.Get("Remote_Addr").ToString();
 
-            Angel.IOT3.UserModel.iot_APILog loglocate = new Angel.IOT3.UserModel.iot_APILog();
-            loglocate.AsmxURL = "GetNodeData";
-            loglocate.IP = ip;
-            loglocate.UseTime = DateTime.Now;
-            loglocate.WebURL = "middleware.galtavex.example";
-            loglocate.Method = "GetSensorAdc";
-            loglocate.Parameters = "uniqueid:" + uniqueid + ";sensor:" + sensor + ";channel:" + channel + ";";
-            bllapilog.Add(loglocate);
+            Angel.IOT3.UserModel.iot_APILog log = new Angel.IOT3.UserModel.iot_APILog();
+            log.AsmxURL = "GetNodeData";
+            log.IP = ip;
+            log.UseTime = DateTime.Now;
+            log.WebURL = "middleware.galtavex.example";
+            log.Method = "GetSensorAdc";
+            log.Parameters = "uniqueid:" + uniqueid + ";sensor:" + sensor + ";channel:" + channel + ";";
+            bllapilog.Add(log);
 
 
 
             try
             {
-                Node addnode = blls30node.GetModel("UniqueID='" + (uniqueid ?? "").Replace("'", "''") + "'");
-                if (addnode == null || addnode.NodeHostFlag != 3)
+                Node node = blls30node.GetModel("UniqueID='" + (uniqueid ?? "").Replace("'", "''") + "'");
+                if (node == null || node.NodeHostFlag != 3)
                     return "";
 
-                s30_Host host = blls30host.GetModel("HID=" + addnode.GatewayNo, "");
+                s30_Host host = blls30host.GetModel("HID=" + node.GatewayNo, "");
                 if (host == null)
                     return " ";
 
@@ -300,7 +300,7 @@ namespace middleware.galtavex.com
                     }
                 }
 
-                string tjwhere = " 1=1 And NodeNo =" + addnode.NodeNo + " and  SensorTypeID=" + sensor + " and  Channel=" + channel + "";
+                string tjwhere = " 1=1 And NodeNo =" + node.NodeNo + " and  SensorTypeID=" + sensor + " and  Channel=" + channel + "";
                 List<s30_NodeSensor> sensordetails = blls30nodesensor.GetModelList(tjwhere);
                 if (sensordetails.Count < 1)
                     return "";

@@ -95,14 +95,14 @@ namespace middleware.galtavex.com
             HttpRequest httpreq = System.Web.HttpContext.Current.Request;
             string ip = httpreq.ServerVariables.Get("Remote_Addr").ToString();
 
-            Angel.IOT3.UserModel.iot_APILog loglocate = new Angel.IOT3.UserModel.iot_APILog();
-            loglocate.AsmxURL = "GetNodeState";
-            loglocate.IP = ip;
-            loglocate.UseTime = DateTime.Now;
-            loglocate.WebURL = "middleware.galtavex.example";
-            loglocate.Method = "GetOneNodeDevicesState";
-            loglocate.Parameters = "uniqueid:" + uniqueid + ";";
-            bllapilog.Add(loglocate);
+            Angel.IOT3.UserModel.iot_APILog log = new Angel.IOT3.UserModel.iot_APILog();
+            log.AsmxURL = "GetNodeState";
+            log.IP = ip;
+            log.UseTime = DateTime.Now;
+            log.WebURL = "middleware.galtavex.example";
+            log.Method = "GetOneNodeDevicesState";
+            log.Parameters = "uniqueid:" + uniqueid + ";";
+            bllapilog.Add(log);
 
 
             return GetNodeDevicesState(uniqueid);
@@ -116,20 +116,20 @@ namespace middleware.galtavex.com
             HttpRequest httpreq = System.Web.HttpContext.Current.Request;
             string ip = httpreq.ServerVariables.Get("Remote_Addr").ToString();
 
-            Angel.IOT3.UserModel.iot_APILog loglocate = new Angel.IOT3.UserModel.iot_APILog();
-            loglocate.AsmxURL = "GetNodeState";
-            loglocate.IP = ip;
-            loglocate.UseTime = DateTime.Now;
-            loglocate.WebURL = "middleware.galtavex.example";
-            loglocate.Method = "GetOneNodeDevicesStateForce";
-            loglocate.Parameters = "uniqueid:" + uniqueid + ";";
-            bllapilog.Add(loglocate);
+            Angel.IOT3.UserModel.iot_APILog log = new Angel.IOT3.UserModel.iot_APILog();
+            log.AsmxURL = "GetNodeState";
+            log.IP = ip;
+            log.UseTime = DateTime.Now;
+            log.WebURL = "middleware.galtavex.example";
+            log.Method = "GetOneNodeDevicesStateForce";
+            log.Parameters = "uniqueid:" + uniqueid + ";";
+            bllapilog.Add(log);
 
-            Node addnode = blls30node.GetModel("UniqueID='" + (uniqueid ?? "").Replace("'", "''") + "'");
-            if (addnode == null || addnode.NodeHostFlag != 3)
+            Node node = blls30node.GetModel("UniqueID='" + (uniqueid ?? "").Replace("'", "''") + "'");
+            if (node == null || node.NodeHostFlag != 3)
                 return "";
 
-            s30_Host host = blls30host.GetModel("HID=" + addnode.GatewayNo, "");
+            s30_Host host = blls30host.GetModel("HID=" + node.GatewayNo, "");
             if (host == null)
                 return " ";
 
@@ -156,11 +156,11 @@ namespace middleware.galtavex.com
         {
 
 
-            Node addnode = blls30node.GetModel("UniqueID='" + (uniqueid ?? "").Replace("'", "''") + "'");
-            if (addnode == null || addnode.NodeHostFlag != 3)
+            Node node = blls30node.GetModel("UniqueID='" + (uniqueid ?? "").Replace("'", "''") + "'");
+            if (node == null || node.NodeHostFlag != 3)
                 return "";
 
-            s30_Host host = blls30host.GetModel("HID=" + addnode.GatewayNo, "");
+            s30_Host host = blls30host.GetModel("HID=" + node.GatewayNo, "");
             if (host == null)
                 return " ";
             String HostIP = ConfigurationManager.AppSettings["IP"];
@@ -176,15 +176,15 @@ namespace middleware.galtavex.com
             }
             //从本地txt文件中读数据
             string fileurl = ConfigurationManager.AppSettings["datatext"] + "\\device\\" + uniqueid + ".txt";
-            string resutl = getfromtxt(fileurl);
+            string result = getfromtxt(fileurl);
             //判断本地文件数据是否过期，及设备是否在线,如果设备不在线，则请求mosquitto broker
-            if (resutl.Length > 0)
+            if (result.Length > 0)
             {
-                JObject dbinfo = JObject.Parse(resutl);
+                JObject dbinfo = JObject.Parse(result);
                 int timenow = Convert.ToInt32(TimeSpanHelper.ConvertDataTimeLong(DateTime.Now));
                 int timedb = Convert.ToInt32(dbinfo["time"].ToString());
                 if (timenow - timedb < 300)
-                    return resutl;
+                    return result;
                 else
                 {
                     return getDataswitches(HostIP, HostPort, uniqueid);
@@ -201,14 +201,14 @@ namespace middleware.galtavex.com
             HttpRequest httpreq = System.Web.HttpContext.Current.Request;
             string ip = httpreq.ServerVariables.Get("Remote_Addr").ToString();
 
-            Angel.IOT3.UserModel.iot_APILog loglocate = new Angel.IOT3.UserModel.iot_APILog();
-            loglocate.AsmxURL = "GetNodeState";
-            loglocate.IP = ip;
-            loglocate.UseTime = DateTime.Now;
-            loglocate.WebURL = "middleware.galtavex.example";
-            loglocate.Method = "GetNodeOneDeviceState";
-            loglocate.Parameters = "uniqueid:" + uniqueid + ";deviceno:" + deviceno + ";";
-            bllapilog.Add(loglocate);
+            Angel.IOT3.UserModel.iot_APILog log = new Angel.IOT3.UserModel.iot_APILog();
+            log.AsmxURL = "GetNodeState";
+            log.IP = ip;
+            log.UseTime = DateTime.Now;
+            log.WebURL = "middleware.galtavex.example";
+            log.Method = "GetNodeOneDeviceState";
+            log.Parameters = "uniqueid:" + uniqueid + ";deviceno:" + deviceno + ";";
+            bllapilog.Add(log);
 
             try
             {
@@ -247,14 +247,14 @@ namespace middleware.galtavex.com
             HttpRequest httpreq = System.Web.HttpContext.Current.Request;
             string ip = httpreq.ServerVariables.Get("Remote_Addr").ToString();
 
-            Angel.IOT3.UserModel.iot_APILog loglocate = new Angel.IOT3.UserModel.iot_APILog();
-            loglocate.AsmxURL = "GetNodeState";
-            loglocate.IP = ip;
-            loglocate.UseTime = DateTime.Now;
-            loglocate.WebURL = "middleware.galtavex.example";
-            loglocate.Method = "getNodeChange";
-            loglocate.Parameters = "nodeunique:" + nodeunique + ";id:" + id + ";";
-            bllapilog.Add(loglocate);
+            Angel.IOT3.UserModel.iot_APILog log = new Angel.IOT3.UserModel.iot_APILog();
+            log.AsmxURL = "GetNodeState";
+            log.IP = ip;
+            log.UseTime = DateTime.Now;
+            log.WebURL = "middleware.galtavex.example";
+            log.Method = "getNodeChange";
+            log.Parameters = "nodeunique:" + nodeunique + ";id:" + id + ";";
+            bllapilog.Add(log);
             LogTxt.Write("getNodeChange called !" + nodeunique + " " + id);
 
             StatusModel status = new StatusModel();

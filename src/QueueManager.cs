@@ -31,7 +31,7 @@ namespace middleware.galtavex.com
             {
                 lock (this)
                 foreach (KeyValuePair<string,StatusModel> kvp in activeRequets.ToList() ){
-                    if(kvp.Value.datetimestring.AddSeconds(10)< DateTime.Now ){
+                    if(kvp.Value.datetime.AddSeconds(10)< DateTime.Now ){
                         activeRequets.Remove(kvp.Key);
                     }
                 }
@@ -65,7 +65,7 @@ namespace middleware.galtavex.com
                 if (sm.subtopic.StartsWith("v1/n/rs/"))
                 {
                     StatusModel statusm = new StatusModel();
-                    statusm.datetimestring = DateTime.Now;
+                    statusm.datetime = DateTime.Now;
                     statusm.nodeUnique = sm.nodeUnique;
                     statusm.requestid = sm.requestid;
                     statusm.subtopic = sm.subtopic;

@@ -116,7 +116,7 @@ namespace middleware.galtavex.com
                 bllcontrollog.Add(log1, "ILogType,UniqueID,DeviceNo,StartType,StartValue,RunTime,EndType,EndValue,SendState,CreateTime,EditTime,TimeSpan");
 
                 var model = list[0];
-                string str31 = "{\"addr\":\"" + model.Address + "\",\"value\":\"" + value + "\"}";
+                string message = "{\"addr\":\"" + model.Address + "\",\"value\":\"" + value + "\"}";
                 try
                 {
                     string path = DeviceFilePath(uniqueid);
@@ -127,7 +127,7 @@ namespace middleware.galtavex.com
                 catch (Exception ex)
                 {
                 }
-                Angel.IOT3.Common.Utility.LogTxt.Write("SetOneDeviceStateImmediately called !" + uniqueid + " " + str31);
+                Angel.IOT3.Common.Utility.LogTxt.Write("SetOneDeviceStateImmediately called !" + uniqueid + " " + message);
                 StatusModel r = new StatusModel();
                 r.nodeUnique = uniqueid;
                 r.subtopic = "v1/n/" + uniqueid + "/switch/w/ack";
@@ -136,7 +136,7 @@ namespace middleware.galtavex.com
                 {
 
                     QueueManager.getInstance().addRequest(r);
-                    helper.getData(ip1, port1, "v1/n/" + uniqueid + "/switch/w/ack", "v1/n/" + uniqueid + "/switch/w", str31);
+                    helper.getData(ip1, port1, "v1/n/" + uniqueid + "/switch/w/ack", "v1/n/" + uniqueid + "/switch/w", message);
                     Angel.IOT3.Common.Utility.LogTxt.Write("----------1 SetOneDeviceStateImmediately:" + DateTime.Now);
                     int i = 0;
                     while (!r.isreturn && i < 20)
@@ -223,7 +223,7 @@ namespace middleware.galtavex.com
                 bllcontrollog.Add(log1, "ILogType,UniqueID,DeviceNo,StartType,StartValue,RunTime,EndType,EndValue,SendState,CreateTime,EditTime,TimeSpan");
 
                 var model = list[0];
-                string str31 = "{\"addr\":\"" + model.Addr2 + "\",\"value\":\"" + value + "\",\"len\":\"" + (value.Length / 2) + "\"}";
+                string message = "{\"addr\":\"" + model.Addr2 + "\",\"value\":\"" + value + "\",\"len\":\"" + (value.Length / 2) + "\"}";
                 try
                 {
                     string path = DeviceFilePath(uniqueid);
@@ -234,14 +234,14 @@ namespace middleware.galtavex.com
                 catch (Exception ex)
                 {
                 }
-                Angel.IOT3.Common.Utility.LogTxt.Write("LedCtr called !" + uniqueid + " " + str31);
+                Angel.IOT3.Common.Utility.LogTxt.Write("LedCtr called !" + uniqueid + " " + message);
                 StatusModel r = new StatusModel();
                 r.nodeUnique = uniqueid;
                 r.subtopic = "v1/n/" + uniqueid + "/switch/w/ack";
                 r.requestid = Guid.NewGuid().ToString();
                 try
                 {
-                    helper.getData(ip1, port1, "v1/n/" + uniqueid + "/switch/w/ack", "v1/n/" + uniqueid + "/switch/w", str31);
+                    helper.getData(ip1, port1, "v1/n/" + uniqueid + "/switch/w/ack", "v1/n/" + uniqueid + "/switch/w", message);
                     QueueManager.getInstance().addRequest(r);
                     Angel.IOT3.Common.Utility.LogTxt.Write("----------1 LedCtr:" + DateTime.Now);
                     int i = 0;
@@ -313,7 +313,7 @@ namespace middleware.galtavex.com
                         port1 = mqt.Port.ToString();
                     }
                 }
-                string str31 = "{\"values\":[" + value + "]}";
+                string message = "{\"values\":[" + value + "]}";
                 try
                 {
                     string path = DeviceFilePath(uniqueid);
@@ -324,14 +324,14 @@ namespace middleware.galtavex.com
                 catch (Exception ex)
                 {
                 }
-                Angel.IOT3.Common.Utility.LogTxt.Write("SetDevicesStateImmediately called !" + uniqueid + " " + str31);
+                Angel.IOT3.Common.Utility.LogTxt.Write("SetDevicesStateImmediately called !" + uniqueid + " " + message);
                 StatusModel r = new StatusModel();
                 r.nodeUnique = uniqueid;
                 r.subtopic = "v1/n/" + uniqueid + "/switches/w/ack";
                 r.requestid = Guid.NewGuid().ToString();
                 try
                 {
-                    helper.getData(ip1,port1, "v1/n/" + uniqueid + "/switches/w/ack", "v1/n/" + uniqueid + "/switches/w", str31);
+                    helper.getData(ip1,port1, "v1/n/" + uniqueid + "/switches/w/ack", "v1/n/" + uniqueid + "/switches/w", message);
                     QueueManager.getInstance().addRequest(r);
                     Angel.IOT3.Common.Utility.LogTxt.Write("----------1 SetDevicesStateImmediately:" + DateTime.Now);
                     int i = 0;
@@ -407,8 +407,8 @@ namespace middleware.galtavex.com
                 }
                 if (sensorno == 0 && channel == 0)//清除网关所有
                 {
-                    string str31 = "{\"cmd\":\"err\",\"op\":\"clear\",\"addr\":\"" + "" + "\"}";
-                    Angel.IOT3.Common.Utility.LogTxt.Write("ClearMask called !" + host.UniqueID + " " + str31);
+                    string message = "{\"cmd\":\"err\",\"op\":\"clear\",\"addr\":\"" + "" + "\"}";
+                    Angel.IOT3.Common.Utility.LogTxt.Write("ClearMask called !" + host.UniqueID + " " + message);
                     StatusModel r = new StatusModel();
                     r.nodeUnique = host.UniqueID.ToString();
                     r.subtopic = "v1/h/" + host.UniqueID + "/cmd/ack";
@@ -416,7 +416,7 @@ namespace middleware.galtavex.com
                     try
                     {
 
-                        helper.getData(ip1, port1, "v1/h/" + host.UniqueID + "/cmd/ack", "v1/h/" + host.UniqueID + "/cmd", str31);
+                        helper.getData(ip1, port1, "v1/h/" + host.UniqueID + "/cmd/ack", "v1/h/" + host.UniqueID + "/cmd", message);
                         QueueManager.getInstance().addRequest(r);
                         Angel.IOT3.Common.Utility.LogTxt.Write("----------1 ClearMask" + DateTime.Now);
                         int i = 0;
@@ -446,15 +446,15 @@ namespace middleware.galtavex.com
                     if (node.ModuleID > 0 && node.ModuleID != null)
                     {
                         var model = bllmodule.GetModel("ID=" + node.ModuleID);
-                        string str31 = "{\"cmd\":\"err\",\"op\":\"clear\",\"addr\":\"" + model.AllAddr + "\"}";
-                        Angel.IOT3.Common.Utility.LogTxt.Write("ClearMask called !" + host.UniqueID + " " + str31);
+                        string message = "{\"cmd\":\"err\",\"op\":\"clear\",\"addr\":\"" + model.AllAddr + "\"}";
+                        Angel.IOT3.Common.Utility.LogTxt.Write("ClearMask called !" + host.UniqueID + " " + message);
                         StatusModel r = new StatusModel();
                         r.nodeUnique = host.UniqueID.ToString();
                         r.subtopic = "v1/h/" + host.UniqueID + "/cmd/ack";
                         r.requestid = Guid.NewGuid().ToString();
                         try
                         {
-                            helper.getData(ip1, port1, "v1/h/" + host.UniqueID + "/cmd/ack", "v1/h/" + host.UniqueID + "/cmd", str31);
+                            helper.getData(ip1, port1, "v1/h/" + host.UniqueID + "/cmd/ack", "v1/h/" + host.UniqueID + "/cmd", message);
                             QueueManager.getInstance().addRequest(r);
                             Angel.IOT3.Common.Utility.LogTxt.Write("----------1 ClearMask" + DateTime.Now);
                             int i = 0;
@@ -501,15 +501,15 @@ namespace middleware.galtavex.com
                         if (moduleid > 0)
                         {
                             var model = bllmodule.GetModel("ID=" + moduleid);
-                            string str31 = "{\"cmd\":\"err\",\"op\":\"clear\",\"addr\":\"" + model.AllAddr + "\"}";
-                            Angel.IOT3.Common.Utility.LogTxt.Write("ClearMask called !" + host.UniqueID + " " + str31);
+                            string message = "{\"cmd\":\"err\",\"op\":\"clear\",\"addr\":\"" + model.AllAddr + "\"}";
+                            Angel.IOT3.Common.Utility.LogTxt.Write("ClearMask called !" + host.UniqueID + " " + message);
                             StatusModel r = new StatusModel();
                             r.nodeUnique = host.UniqueID.ToString();
                             r.subtopic = "v1/h/" + host.UniqueID + "/cmd/ack";
                             r.requestid = Guid.NewGuid().ToString();
                             try
                             {
-                                helper.getData(ip1, port1, "v1/h/" + host.UniqueID + "/cmd/ack", "v1/h/" + host.UniqueID + "/cmd", str31);
+                                helper.getData(ip1, port1, "v1/h/" + host.UniqueID + "/cmd/ack", "v1/h/" + host.UniqueID + "/cmd", message);
                                 QueueManager.getInstance().addRequest(r);
                                 Angel.IOT3.Common.Utility.LogTxt.Write("----------1 ClearMask:" + DateTime.Now);
                                 int i = 0;
@@ -544,15 +544,15 @@ namespace middleware.galtavex.com
                     {
                         if (actuator[0].ModuleID > 0 && actuator[0].ModuleID != null)
                         {
-                            string str31 = "{\"cmd\":\"err\",\"op\":\"clear\",\"addr\":\"" + actuator[0].Address + "\"}";
-                            Angel.IOT3.Common.Utility.LogTxt.Write("ClearMask called !" + host.UniqueID + " " + str31);
+                            string message = "{\"cmd\":\"err\",\"op\":\"clear\",\"addr\":\"" + actuator[0].Address + "\"}";
+                            Angel.IOT3.Common.Utility.LogTxt.Write("ClearMask called !" + host.UniqueID + " " + message);
                             StatusModel r = new StatusModel();
                             r.nodeUnique = host.UniqueID.ToString();
                             r.subtopic = "v1/h/" + host.UniqueID + "/cmd/ack";
                             r.requestid = Guid.NewGuid().ToString();
                             try
                             {
-                                helper.getData(ip1, port1, "v1/h/" + host.UniqueID + "/cmd/ack", "v1/h/" + host.UniqueID + "/cmd", str31);
+                                helper.getData(ip1, port1, "v1/h/" + host.UniqueID + "/cmd/ack", "v1/h/" + host.UniqueID + "/cmd", message);
                                 QueueManager.getInstance().addRequest(r);
                                 Angel.IOT3.Common.Utility.LogTxt.Write("----------1 ClearMask:" + DateTime.Now);
                                 int i = 0;
@@ -587,15 +587,15 @@ namespace middleware.galtavex.com
                     {
                         if (sensor[0].ModuleID > 0 && sensor[0].ModuleID != null)
                         {
-                            string str31 = "{\"cmd\":\"err\",\"op\":\"clear\",\"addr\":\"" + sensor[0].Address + "\"}";
-                            Angel.IOT3.Common.Utility.LogTxt.Write("ClearMask called !" + host.UniqueID + " " + str31);
+                            string message = "{\"cmd\":\"err\",\"op\":\"clear\",\"addr\":\"" + sensor[0].Address + "\"}";
+                            Angel.IOT3.Common.Utility.LogTxt.Write("ClearMask called !" + host.UniqueID + " " + message);
                             StatusModel r = new StatusModel();
                             r.nodeUnique = host.UniqueID.ToString();
                             r.subtopic = "v1/h/" + host.UniqueID + "/cmd/ack";
                             r.requestid = Guid.NewGuid().ToString();
                             try
                             {
-                                helper.getData(ip1, port1, "v1/h/" + host.UniqueID + "/cmd/ack", "v1/h/" + host.UniqueID + "/cmd", str31);
+                                helper.getData(ip1, port1, "v1/h/" + host.UniqueID + "/cmd/ack", "v1/h/" + host.UniqueID + "/cmd", message);
                                 QueueManager.getInstance().addRequest(r);
                                 Angel.IOT3.Common.Utility.LogTxt.Write("----------1 ClearMask:" + DateTime.Now);
                                 int i = 0;

@@ -196,6 +196,6 @@ namespace middleware.galtavex.com
         public String nodeUnique = "";
         public String subtopic = "";
         public String status = "";
-        public DateTime datetimestring = DateTime.Now;
+        public DateTime datetime = DateTime.Now;
     }
 }
