@@ -6,6 +6,7 @@ using System.Web.Services;
 using Newtonsoft.Json.Linq;
 using System.Web.Script.Serialization;
 using System.Text;
+using Angel.IOT3.Common;
 using Angel.IOT3.Common.Utility;
 
 namespace middleware.galtavex.com
@@ -64,7 +65,7 @@ namespace middleware.galtavex.com
             log.Parameters = "nodeunique:" + nodeunique + ";";
             bllapilog.Add(log);
             Node model = blls30node.GetModel("UniqueID='" + SqlText(nodeunique) + "'");
-            if (model == null || model.NodeHostFlag != 3)//非水肥机
+            if (model == null || model.NodeHostFlag != (int)NodeHostFlag.GateWay)//非水肥机
             {
                 return "[]";
             }
@@ -97,7 +98,7 @@ namespace middleware.galtavex.com
                 #region Validate
 
                 Node model = blls30node.GetModel("UniqueID='" + SqlText(nodeunique) + "'");
-                if (model == null || model.NodeHostFlag != 3)//非水肥机
+                if (model == null || model.NodeHostFlag != (int)NodeHostFlag.GateWay)//非水肥机
                 {
                     return "";
                 }
@@ -291,7 +292,7 @@ namespace middleware.galtavex.com
             try
             {
                 Node model = blls30node.GetModel("UniqueID='" + SqlText(uniqueid) + "'");
-                if (model == null || model.NodeHostFlag != 3)//非水肥机
+                if (model == null || model.NodeHostFlag != (int)NodeHostFlag.GateWay)//非水肥机
                 {
                     return "";
                 }
@@ -440,7 +441,7 @@ namespace middleware.galtavex.com
                 try
                 {
                     Node model = blls30node.GetModel("UniqueID='" + SqlText(controlmodel.NodeUnique) + "'");
-                    if (model == null || model.NodeHostFlag != 3)//非水肥机
+                    if (model == null || model.NodeHostFlag != (int)NodeHostFlag.GateWay)//非水肥机
                     {
                         return "";
                     }
@@ -529,7 +530,7 @@ namespace middleware.galtavex.com
             try
             {
                 Node model = blls30node.GetModel("UniqueID='" + SqlText(uniqueid) + "'");
-                if (model == null || model.NodeHostFlag != 3)//非水肥机
+                if (model == null || model.NodeHostFlag != (int)NodeHostFlag.GateWay)//非水肥机
                 {
                     return "";
                 }
@@ -676,7 +677,7 @@ namespace middleware.galtavex.com
             try
             {
                 Node model = blls30node.GetModel("UniqueID='" + SqlText(uniqueid) + "'");
-                if (model == null || model.NodeHostFlag != 3)//非水肥机
+                if (model == null || model.NodeHostFlag != (int)NodeHostFlag.GateWay)//非水肥机
                 {
                     return "";
                 }
@@ -887,7 +888,7 @@ namespace middleware.galtavex.com
                     return "";
                 }
                 Node modelNode = blls30node.GetModel("UniqueID='" + SqlText(model.NodeUnique) + "'");
-                if (modelNode == null || modelNode.NodeHostFlag != 3)//非水肥机
+                if (modelNode == null || modelNode.NodeHostFlag != (int)NodeHostFlag.GateWay)//非水肥机
                 {
                     return "";
                 }

@@ -285,7 +285,7 @@ namespace middleware.galtavex.com
             nodemodel.OnlineType = "zigbinee";
             nodemodel.ModuleID = module.ID;
             nodemodel.CreateTime = DateTime.Now;
-            nodemodel.NodeHostFlag = 3;
+            nodemodel.NodeHostFlag = (int)NodeHostFlag.GateWay;
 
 
             int nodeid = blls30node.Add(nodemodel);

@@ -64,7 +64,7 @@ namespace middleware.galtavex.com
                 //取出中间件IP地址和端口
                 Angel.IOT3.NodeModel.Node modelNode = blls30node.GetModel("UniqueID='" + (uniqueid ?? "").Replace("'", "''") + "'");
 
-                if (modelNode == null || modelNode.NodeHostFlag != 3)
+                if (modelNode == null || modelNode.NodeHostFlag != (int)NodeHostFlag.GateWay)
                 {
                     return " ";
                 }

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Web;
 using System.Web.Services;
+using Angel.IOT3.Common;
 using Angel.IOT3.Common.Utility;
 using Angel.IOT3.NodeModel;
 using Angel.IOT3.UserBussiness;
@@ -121,7 +122,7 @@ namespace middleware.galtavex.com
             bllapilog.Add(log);
 
             Node node = blls30node.GetModel("UniqueID='" + (uniqueid ?? "").Replace("'", "''") + "'");
-            if (node == null || node.NodeHostFlag != 3)
+            if (node == null || node.NodeHostFlag != (int)NodeHostFlag.GateWay)
                 return " ";
 
             s30_Host host = blls30host.GetModel("HID=" + node.GatewayNo, "");
@@ -156,7 +157,7 @@ namespace middleware.galtavex.com
         public string GetNodeDatas(string uniqueid)
         {
             Node node = blls30node.GetModel("UniqueID='" + (uniqueid ?? "").Replace("'", "''") + "'");
-            if (node == null || node.NodeHostFlag != 3)
+            if (node == null || node.NodeHostFlag != (int)NodeHostFlag.GateWay)
                 return "";
 
             s30_Host host = blls30host.GetModel("HID=" + node.GatewayNo, "");
@@ -280,7 +281,7 @@ namespace middleware.galtavex.com
             try
             {
                 Node node = blls30node.GetModel("UniqueID='" + (uniqueid ?? "").Replace("'", "''") + "'");
-                if (node == null || node.NodeHostFlag != 3)
+                if (node == null || node.NodeHostFlag != (int)NodeHostFlag.GateWay)
                     return "";
 
                 s30_Host host = blls30host.GetModel("HID=" + node.GatewayNo, "");

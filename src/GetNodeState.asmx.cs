@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Web;
+using Angel.IOT3.Common;
 using Angel.IOT3.Common.Utility;
 using Angel.IOT3.NodeModel;
 using Angel.IOT3.UserBussiness;
@@ -126,7 +127,7 @@ namespace middleware.galtavex.com
             bllapilog.Add(log);
 
             Node node = blls30node.GetModel("UniqueID='" + (uniqueid ?? "").Replace("'", "''") + "'");
-            if (node == null || node.NodeHostFlag != 3)
+            if (node == null || node.NodeHostFlag != (int)NodeHostFlag.GateWay)
                 return "";
 
             s30_Host host = blls30host.GetModel("HID=" + node.GatewayNo, "");
@@ -157,7 +158,7 @@ namespace middleware.galtavex.com
 
 
             Node node = blls30node.GetModel("UniqueID='" + (uniqueid ?? "").Replace("'", "''") + "'");
-            if (node == null || node.NodeHostFlag != 3)
+            if (node == null || node.NodeHostFlag != (int)NodeHostFlag.GateWay)
                 return "";
 
             s30_Host host = blls30host.GetModel("HID=" + node.GatewayNo, "");

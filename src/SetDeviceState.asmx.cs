@@ -7,6 +7,7 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using Angel.IOT3.UserModel;
 using Angel.IOT3.UserBussiness;
+using Angel.IOT3.Common;
 using System.Data.SqlClient;
 using System.Configuration;
 
@@ -73,7 +74,7 @@ namespace middleware.galtavex.com
             try
             {
                 var node = blls30node.GetModel("UniqueID='" + EscapeSql(uniqueid) + "'");
-                if (node == null || node.NodeHostFlag == null || node.NodeHostFlag != 3)
+                if (node == null || node.NodeHostFlag == null || node.NodeHostFlag != (int)NodeHostFlag.GateWay)
                     return "";
                 var host = blls30host.GetModel("HID=" + node.GatewayNo);
                 if (host == null)
@@ -184,7 +185,7 @@ namespace middleware.galtavex.com
             try
             {
                 var node = blls30node.GetModel("UniqueID='" + EscapeSql(uniqueid) + "'");
-                if (node == null || node.NodeHostFlag == null || node.NodeHostFlag != 3)
+                if (node == null || node.NodeHostFlag == null || node.NodeHostFlag != (int)NodeHostFlag.GateWay)
                     return "";
                 var host = blls30host.GetModel("HID=" + node.GatewayNo);
                 if (host == null)
@@ -295,7 +296,7 @@ namespace middleware.galtavex.com
             try
             {
                 var node = blls30node.GetModel("UniqueID='" + EscapeSql(uniqueid) + "'");
-                if (node == null || node.NodeHostFlag == null || node.NodeHostFlag != 3)
+                if (node == null || node.NodeHostFlag == null || node.NodeHostFlag != (int)NodeHostFlag.GateWay)
                     return "";
                 var host = blls30host.GetModel("HID=" + node.GatewayNo);
                 if (host == null)
@@ -387,7 +388,7 @@ namespace middleware.galtavex.com
             try
             {
                 var node = blls30node.GetModel("UniqueID='" + EscapeSql(nodeuniqueid) + "'");
-                if (node == null || node.NodeHostFlag == null || node.NodeHostFlag != 3)
+                if (node == null || node.NodeHostFlag == null || node.NodeHostFlag != (int)NodeHostFlag.GateWay)
                     return "";
                 var host = blls30host.GetModel("HID=" + node.GatewayNo);
                 if (host == null)

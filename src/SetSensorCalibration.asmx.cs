@@ -6,6 +6,7 @@ using System.Web.Services;
 using Angel.IOT3.UserModel;
 using Angel.IOT3.NodeModel;
 using System.Configuration;
+using Angel.IOT3.Common;
 using Angel.IOT3.Common.Utility;
 using System.IO;
 
@@ -68,7 +69,7 @@ namespace middleware.galtavex.com
 
 
                 Node node = blls30node.GetModel("UniqueID='" + (uniqueid ?? "").Replace("'", "''") + "'");
-                if (node == null || (node.NodeHostFlag != 3 || !node.NodeHostFlag.HasValue)) { return ""; }
+                if (node == null || (node.NodeHostFlag != (int)NodeHostFlag.GateWay || !node.NodeHostFlag.HasValue)) { return ""; }
                 s30_Host host = blls30host.GetModel("HID=" + node.GatewayNo, "");
                 if (host == null) { return ""; }
 
